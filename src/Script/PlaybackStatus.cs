@@ -14,7 +14,7 @@ public class PlaybackStatus : MonoBehaviour
     [SerializeField]
     private Text lblTime;
 
-    private Sequencer.State sequencerState = Sequencer.State.INVALID;
+    private Sequencer.State sequencerState = Sequencer.State.IDLE;
 
     public NetworkPacketEvent PlayerStateChangeEvent = new NetworkPacketEvent();
     private static int LastPlayedSegmentIndex = -1;
@@ -147,7 +147,7 @@ public class PlaybackStatus : MonoBehaviour
         this.SequencerState = (Sequencer.State)System.Convert.ToInt32(message.Data);
         this.DisplayedStatus = SequencerState.ToString();
 
-        if (SequencerState == Sequencer.State.INVALID)
+        if (SequencerState == Sequencer.State.IDLE)
         {
             ChartContent.instance.DeselectAllSegments();
             LastPlayedSegmentIndex = -1;

@@ -463,7 +463,7 @@ public partial class NetworkInterface : NetworkBehaviour
 			case NetworkPacket.MsgType.FILE_OPEN:
 			{
 				// Cancel if sequencer is loading, playing or paused
-				if (PlaybackStatus.instance.SequencerState != Sequencer.State.NOTLOADED)
+				if (PlaybackStatus.instance.SequencerState != Sequencer.State.IDLE)
 					return;
 
 				// Attempt to load the file. If the data is null, return with no response
@@ -538,7 +538,7 @@ public partial class NetworkInterface : NetworkBehaviour
 			case NetworkPacket.MsgType.SEQUENCE_NEW:
 			{
 				// Cancel if sequencer is loading, playing or paused
-				if (PlaybackStatus.instance.SequencerState != Sequencer.State.NOTLOADED)
+				if (PlaybackStatus.instance.SequencerState != Sequencer.State.IDLE)
 					return;
 
 				ClientInstance.NetworkLoadedFile = String.Empty;
@@ -641,7 +641,7 @@ public partial class NetworkInterface : NetworkBehaviour
 			// Start playback of the chart or resume a paused playback
 			case NetworkPacket.MsgType.PLAYER_PLAY:
 			{
-				if (Sequencer.state == Sequencer.State.NOTLOADED)
+				if (Sequencer.state == Sequencer.State.IDLE)
 					Sequencer.Play(ChartContent.instance.ToWave(), Settings<UserSettings>.instance.ComputeTotalDuration);
 				else
 					Sequencer.Resume(String.Empty);

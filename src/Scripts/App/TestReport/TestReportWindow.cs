@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using SWG_Wave;
-using SWG_Wheel;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,0 +1,245 @@
+using System.Collections.Generic;
+using UnityEngine.Networking;
+using Newtonsoft.Json.Linq;
+
+/// <summary>
+/// The UNET generated part of the network interface: the SyncVar setters, the command and
+/// RPC senders (direct calls, as on the host) and the client's response dispatcher
+/// </summary>
+public partial class NetworkInterface
+{
+	public bool NetworkIsHostInstance
+	{
+		get { return IsHostInstance; }
+		set { SetSyncVar(value, ref IsHostInstance, 1u); }
+	}
+
+	public int NetworkPlayingSegmentIndex
+	{
+		get { return PlayingSegmentIndex; }
+		set
+		{
+			if (NetworkServer.localClientActive && !syncVarHookGuard)
+			{
+				syncVarHookGuard = true;
+				OnPlayingSegmentChanged(value);
+				syncVarHookGuard = false;
+			}
+			SetSyncVar(value, ref PlayingSegmentIndex, 2u);
+		}
+	}
+
+	public string NetworkTime
+	{
+		get { return Time; }
+		set
+		{
+			if (NetworkServer.localClientActive && !syncVarHookGuard)
+			{
+				syncVarHookGuard = true;
+				OnTimeRecieved(value);
+				syncVarHookGuard = false;
+			}
+			SetSyncVar(value, ref Time, 4u);
+		}
+	}
+
+	public Sequencer.AmpStatus NetworkAmpStatus
+	{
+		get { return AmpStatus; }
+		set
+		{
+			if (NetworkServer.localClientActive && !syncVarHookGuard)
+			{
+				syncVarHookGuard = true;
+				OnAmpStatusChanged(value);
+				syncVarHookGuard = false;
+			}
+			SetSyncVar(value, ref AmpStatus, 8u);
+		}
+	}
+
+	public string NetworkDisplayedLoopIterations
+	{
+		get { return DisplayedLoopIterations; }
+		set
+		{
+			if (NetworkServer.localClientActive && !syncVarHookGuard)
+			{
+				syncVarHookGuard = true;
+				OnDisplayedLoopIterationsChanged(value);
+				syncVarHookGuard = false;
+			}
+			SetSyncVar(value, ref DisplayedLoopIterations, 16u);
+		}
+	}
+
+	public bool NetworkoutputEnabled
+	{
+		get { return outputEnabled; }
+		set
+		{
+			if (NetworkServer.localClientActive && !syncVarHookGuard)
+			{
+				syncVarHookGuard = true;
+				OnOutputEnabledChanged(value);
+				syncVarHookGuard = false;
+			}
+			SetSyncVar(value, ref outputEnabled, 32u);
+		}
+	}
+
+	public char NetworkServerDirectorySeparator
+	{
+		get { return ServerDirectorySeparator; }
+		set { SetSyncVar(value, ref ServerDirectorySeparator, 64u); }
+	}
+
+	public string NetworkRootPath
+	{
+		get { return RootPath; }
+		set { SetSyncVar(value, ref RootPath, 128u); }
+	}
+
+	public string NetworkLoadedFile
+	{
+		get { return LoadedFile; }
+		set
+		{
+			if (NetworkServer.localClientActive && !syncVarHookGuard)
+			{
+				syncVarHookGuard = true;
+				LoadedFileHook(value);
+				syncVarHookGuard = false;
+			}
+			SetSyncVar(value, ref LoadedFile, 256u);
+		}
+	}
+
+	public void CallCmdSendRequest(string request)
+	{
+		CmdSendRequest(request);
+	}
+
+	public void CallRpcSendFragmentToClient(string fragment)
+	{
+		RpcSendFragmentToClient(fragment);
+	}
+
+	public void CallRpcReassembleAndProcessResponse()
+	{
+		RpcReassembleAndProcessResponse();
+	}
+
+	/// <summary>
+	/// Hands a response from the server to whatever waits for it on this client
+	/// </summary>
+	/// <param name="response">A packed message that contains a response</param>
+	private void ProcessResponse(string response)
+	{
+		NetworkPacket packet = NetworkPacket.deserialize(response);
+		if (packet == null)
+			return;
+
+		// Plain values arrive as JSON tokens
+		if (packet.Data is JValue)
+			packet.Data = ((JValue)packet.Data).Value;
+
+		// Whether this client made the request
+		bool ownRequest = packet.ClientID == clientID;
+
+		switch (packet.Type)
+		{
+			case NetworkPacket.MsgType.SERVER_INFO:
+				ServerInfoEvent.Invoke(packet);
+				break;
+
+			case NetworkPacket.MsgType.FILE_LIST:
+				if (ownRequest && packet.Data != null)
+				{
+					packet.Data = ((JToken)packet.Data).ToObject<FileRequest.Folder>();
+					FilesWindow.instance.FileListEvent.Invoke(packet);
+				}
+				break;
+
+			case NetworkPacket.MsgType.FILE_OPEN:
+				packet.Data = ((JToken)packet.Data).ToObject<SWG_Wave.Wave>();
+				FileOpenedEvent.Invoke(packet);
+				break;
+
+			case NetworkPacket.MsgType.FILE_UNMOUNT:
+				FilesWindow.instance.FileUnmountEvent.Invoke();
+				break;
+
+			case NetworkPacket.MsgType.FILE_NEW_FOLDER:
+			case NetworkPacket.MsgType.FILE_SAVE_AS:
+			case NetworkPacket.MsgType.FILE_DELETE:
+			case NetworkPacket.MsgType.FILE_MOVE_DIRECTORY:
+			case NetworkPacket.MsgType.FILE_MOVE_FILE:
+			case NetworkPacket.MsgType.FILE_COPY_DIRECTORY:
+			case NetworkPacket.MsgType.FILE_COPY_FILE:
+				FilesWindow.Reread();
+				break;
+
+			case NetworkPacket.MsgType.SEQUENCE_NEW:
+				FileNewEvent.Invoke();
+				break;
+
+			case NetworkPacket.MsgType.SEQUENCE_GENERATE_REPORT:
+				if (ownRequest && (bool)packet.Data)
+					GenerateReportEvent.Invoke();
+				break;
+
+			case NetworkPacket.MsgType.SEQUENCE_UPDATE_REPORTING_DATA:
+				if (packet.Data != null)
+					TestReportWindow.SetReportingData(((JToken)packet.Data).ToObject<SWG_Wave.Wave.ReportingData>());
+				break;
+
+			case NetworkPacket.MsgType.PLAYER_STATE_CHANGE:
+				PlaybackStatus.instance.PlayerStateChangeEvent.Invoke(packet);
+				break;
+
+			case NetworkPacket.MsgType.DEVICE_INFO:
+				SettingsWindow.instance.DeviceInfoEvent.Invoke(packet);
+				break;
+
+			case NetworkPacket.MsgType.SETTINGS:
+				if (packet.Data != null)
+					SettingsWindow.instance.SettingsEvent.Invoke(packet);
+				break;
+
+			case NetworkPacket.MsgType.SEQUENCE_ADD_SEGMENT:
+			{
+				int[] data = ((JToken)packet.Data).ToObject<int[]>();
+				ChartContent.instance.AddSegment(data[0], data[1]);
+				break;
+			}
+
+			case NetworkPacket.MsgType.SEQUENCE_DELETE_SEGMENTS:
+				ChartContent.instance.DeleteSegments(((JToken)packet.Data).ToObject<int[]>());
+				break;
+
+			case NetworkPacket.MsgType.SEQUENCE_MOVE_SEGMENTS:
+			{
+				// The requesting client has moved its chart already
+				if (ownRequest)
+					break;
+				JArray data = (JArray)packet.Data;
+				ChartContent.instance.MoveSegments(data[0].ToObject<List<int>>(), (int)data[1], true);
+				break;
+			}
+
+			case NetworkPacket.MsgType.SEQUENCE_SET_PROPERTY:
+				// The host has set it when the request came in
+				if (!isServer)
+					ChartContent.instance.SetProperty(packet);
+				break;
+
+			case NetworkPacket.MsgType.CLIENT_REFRESH:
+				// Only the client that asked loads the chart
+				if (ownRequest)
+					ChartContent.instance.Sync(((JToken)packet.Data).ToObject<List<SWG_Wave.Segment>>());
+				break;
+		}
+	}
+}

@@ -1,0 +1,91 @@
+// Test harness: runs the Player (Unity's player running the main scene) as a process with a fresh --data
+// folder, writes typed commands to it and collects what it prints and its exit code.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+public sealed class PlayerProcess : IDisposable
+{
+    readonly Process process;
+    readonly StringBuilder output = new StringBuilder();
+    readonly bool ownData;
+
+    public string DataDir { get; }
+
+    public PlayerProcess(bool on3110 = false, string dataDir = null)
+    {
+        ownData = dataDir == null;
+        DataDir = dataDir ?? Directory.CreateTempSubdirectory("swg-test-").FullName;
+        var start = new ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        start.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        if (on3110) start.ArgumentList.Add("--3110");
+        start.ArgumentList.Add("--data");
+        start.ArgumentList.Add(DataDir);
+        process = new Process { StartInfo = start };
+        process.OutputDataReceived += (s, e) => Append(e.Data);
+        process.ErrorDataReceived += (s, e) => Append(e.Data);
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Output { get { lock (output) return output.ToString(); } }
+
+    void Append(string line)
+    {
+        if (line != null) lock (output) output.AppendLine(line);
+    }
+
+    public void Send(params string[] lines)
+    {
+        foreach (var line in lines) process.StandardInput.WriteLine(line);
+        process.StandardInput.Flush();
+    }
+
+    // Waits until the output holds the text; false after the timeout.
+    public bool WaitFor(string text, int ms = 30000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!Output.Contains(text))
+        {
+            if (sw.ElapsedMilliseconds > ms || process.HasExited) return Output.Contains(text);
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    // Ends the input (the Player quits at its end) and returns the exit code.
+    public int Finish(int ms = 60000)
+    {
+        process.StandardInput.Close();
+        if (!process.WaitForExit(ms)) process.Kill(true);
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    // Runs the commands to the end and returns what the Player printed and its exit code.
+    public static (string Output, int ExitCode) Run(string commands, bool on3110 = false, string dataDir = null)
+    {
+        using (var player = new PlayerProcess(on3110, dataDir))
+        {
+            player.Send(commands);
+            int code = player.Finish();
+            return (player.Output, code);
+        }
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill(true);
+        process.Dispose();
+        if (ownData) Directory.Delete(DataDir, true);
+    }
+}

@@ -22,11 +22,12 @@ public class ChartContent : MonoBehaviour
 		CreateSegment.Square, CreateSegment.Sawtooth, CreateSegment.Trigger, CreateSegment.FixedLoop,
 		CreateSegment.VariableLoop, CreateSegment.TemplatePlayback, CreateSegment.GPIOOutput, CreateSegment.LANOutput };
 
-	// A chart pill (Toggle + ChartToggle) and the layout element it follows
+	// A chart pill: Toggle + ChartToggle, its children 0 and 2 with an Image, a Text label below it
 	public GameObject chart_pill_prefab;
+	// The layout element a chart pill follows: a LayoutElement
 	public GameObject layout_target_prefab;
 
-	// Where the chart pills and their layout targets live, in the segments' order
+	// The chart pills (nothing else), and the layout group of their targets, both in the segments' order
 	public Transform chart_pills;
 	public Transform layout_targets;
 
@@ -64,18 +65,9 @@ public class ChartContent : MonoBehaviour
 	void Update()
 		{
 		bool changed = false;
-		while (add_segments.Count > 0)
-			{
-			List<object> new_segment = add_segments.Dequeue();
-			int index = (int)new_segment[1];
-			if (index < 0 || index > segments.Count) index = segments.Count;
-			Insert(new_segment[0] as Segment, index);
-			SegmentPillContainer.instance.new_segments.Enqueue(new List<object> { new_segment[0], index });
-			changed = true;
-			}
 
-		// One synced part per frame
-		if (sync_segments.Count > 0)
+		// The synced chart comes first: later additions are placed in it
+		while (sync_segments.Count > 0)
 			{
 			foreach (Segment segment in sync_segments[0])
 				{
@@ -83,6 +75,16 @@ public class ChartContent : MonoBehaviour
 				SegmentPillContainer.instance.new_segments.Enqueue(new List<object> { segment, -1 });
 				}
 			sync_segments.RemoveAt(0);
+			changed = true;
+			}
+
+		while (add_segments.Count > 0)
+			{
+			List<object> new_segment = add_segments.Dequeue();
+			int index = (int)new_segment[1];
+			if (index < 0 || index > segments.Count) index = segments.Count;
+			Insert(new_segment[0] as Segment, index);
+			SegmentPillContainer.instance.new_segments.Enqueue(new List<object> { new_segment[0], index });
 			changed = true;
 			}
 

@@ -8,6 +8,18 @@ using Newtonsoft.Json.Linq;
 /// </summary>
 public partial class NetworkInterface
 {
+	// As UNET's generated setters do: on the host, the hook sees the new value before the SyncVar is set
+	private void SetHooked<T>(T value, ref T field, uint dirtyBit, System.Action<T> hook)
+	{
+		if (NetworkServer.localClientActive && !syncVarHookGuard)
+		{
+			syncVarHookGuard = true;
+			hook(value);
+			syncVarHookGuard = false;
+		}
+		SetSyncVar(value, ref field, dirtyBit);
+	}
+
 	public bool NetworkIsHostInstance
 	{
 		get { return IsHostInstance; }
@@ -17,76 +29,31 @@ public partial class NetworkInterface
 	public int NetworkPlayingSegmentIndex
 	{
 		get { return PlayingSegmentIndex; }
-		set
-		{
-			if (NetworkServer.localClientActive && !syncVarHookGuard)
-			{
-				syncVarHookGuard = true;
-				OnPlayingSegmentChanged(value);
-				syncVarHookGuard = false;
-			}
-			SetSyncVar(value, ref PlayingSegmentIndex, 2u);
-		}
+		set { SetHooked(value, ref PlayingSegmentIndex, 2u, OnPlayingSegmentChanged); }
 	}
 
 	public string NetworkTime
 	{
 		get { return Time; }
-		set
-		{
-			if (NetworkServer.localClientActive && !syncVarHookGuard)
-			{
-				syncVarHookGuard = true;
-				OnTimeRecieved(value);
-				syncVarHookGuard = false;
-			}
-			SetSyncVar(value, ref Time, 4u);
-		}
+		set { SetHooked(value, ref Time, 4u, OnTimeRecieved); }
 	}
 
 	public Sequencer.AmpStatus NetworkAmpStatus
 	{
 		get { return AmpStatus; }
-		set
-		{
-			if (NetworkServer.localClientActive && !syncVarHookGuard)
-			{
-				syncVarHookGuard = true;
-				OnAmpStatusChanged(value);
-				syncVarHookGuard = false;
-			}
-			SetSyncVar(value, ref AmpStatus, 8u);
-		}
+		set { SetHooked(value, ref AmpStatus, 8u, OnAmpStatusChanged); }
 	}
 
 	public string NetworkDisplayedLoopIterations
 	{
 		get { return DisplayedLoopIterations; }
-		set
-		{
-			if (NetworkServer.localClientActive && !syncVarHookGuard)
-			{
-				syncVarHookGuard = true;
-				OnDisplayedLoopIterationsChanged(value);
-				syncVarHookGuard = false;
-			}
-			SetSyncVar(value, ref DisplayedLoopIterations, 16u);
-		}
+		set { SetHooked(value, ref DisplayedLoopIterations, 16u, OnDisplayedLoopIterationsChanged); }
 	}
 
 	public bool NetworkoutputEnabled
 	{
 		get { return outputEnabled; }
-		set
-		{
-			if (NetworkServer.localClientActive && !syncVarHookGuard)
-			{
-				syncVarHookGuard = true;
-				OnOutputEnabledChanged(value);
-				syncVarHookGuard = false;
-			}
-			SetSyncVar(value, ref outputEnabled, 32u);
-		}
+		set { SetHooked(value, ref outputEnabled, 32u, OnOutputEnabledChanged); }
 	}
 
 	public char NetworkServerDirectorySeparator
@@ -104,16 +71,7 @@ public partial class NetworkInterface
 	public string NetworkLoadedFile
 	{
 		get { return LoadedFile; }
-		set
-		{
-			if (NetworkServer.localClientActive && !syncVarHookGuard)
-			{
-				syncVarHookGuard = true;
-				LoadedFileHook(value);
-				syncVarHookGuard = false;
-			}
-			SetSyncVar(value, ref LoadedFile, 256u);
-		}
+		set { SetHooked(value, ref LoadedFile, 256u, LoadedFileHook); }
 	}
 
 	public void CallCmdSendRequest(string request)
@@ -233,6 +191,7 @@ public partial class NetworkInterface
 				// The host has set it when the request came in
 				if (!isServer)
 					ChartContent.instance.SetProperty(packet);
+				PropertiesPanel.instance.RefreshProperties();
 				break;
 
 			case NetworkPacket.MsgType.CLIENT_REFRESH:

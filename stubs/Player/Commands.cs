@@ -38,7 +38,7 @@ public static class Commands
                 case "quit": return false;
                 case "call": Call(rest); break;
                 case "set": Set(rest); break;
-                case "show": Console.Write(Show(rest.Length > 0 ? Resolve(rest).Item2 : Scene.Canvas)); break;
+                case "show": Console.Write(Show(rest.Length > 0 ? Resolve(rest).Item2 ?? throw new ArgumentException("no live " + rest) : Scene.Canvas)); break;
                 case "wait": Wait(double.Parse(rest, Inv)); return true;
                 default: throw new ArgumentException("unknown command " + verb + " (call, set, show, wait, quit)");
             }
@@ -55,7 +55,20 @@ public static class Commands
 
     public static void Frames(int count)
     {
-        for (int i = 0; i < count; i++) EngineLoop.Frame();
+        for (int i = 0; i < count; i++) Frame();
+    }
+
+    // One frame; what escapes it is printed, as Unity's player would log it and go on.
+    public static void Frame()
+    {
+        try
+        {
+            EngineLoop.Frame();
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("! " + e);
+        }
     }
 
     // Runs frames, about 30 a second, for that long.
@@ -64,7 +77,7 @@ public static class Commands
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < end)
         {
-            EngineLoop.Frame();
+            Frame();
             System.Threading.Thread.Sleep(33);
         }
     }
@@ -81,6 +94,7 @@ public static class Commands
             .ThenBy(m => m.GetParameters().Length).FirstOrDefault();
         if (method == null)
         {
+            if (target == null && typeof(Component).IsAssignableFrom(type)) throw new ArgumentException("no live " + type.Name);
             var value = Lookup(type, target, words[1], out _);
             value = (value as GameObject)?.GetComponent<Button>() ?? value;
             target = (value as Button)?.onClick ?? value as UnityEventBase ?? throw new MissingMethodException(words[1] + " is no method, button or event of " + type.Name);
@@ -122,7 +136,7 @@ public static class Commands
             default:
                 if (member == null) throw new ArgumentException(name + " is not a control");
                 if (member is FieldInfo f) f.SetValue(f.IsStatic ? null : target, Convert(value, f.FieldType));
-                else if (member is PropertyInfo p) p.SetValue(p.SetMethod.IsStatic ? null : target, Convert(value, p.PropertyType));
+                else if (member is PropertyInfo p) p.SetValue((p.GetMethod ?? p.SetMethod).IsStatic ? null : target, Convert(value, p.PropertyType));
                 break;
         }
     }
@@ -131,6 +145,8 @@ public static class Commands
     static object Lookup(Type type, object target, string name, out MemberInfo member)
     {
         member = Members(type).FirstOrDefault(m => m.Name == name && (m is FieldInfo || m is PropertyInfo p && p.GetIndexParameters().Length == 0));
+        bool isStatic = member is FieldInfo sf ? sf.IsStatic : member is PropertyInfo sp && (sp.GetMethod ?? sp.SetMethod).IsStatic;
+        if (target == null && !isStatic && typeof(Component).IsAssignableFrom(type)) throw new ArgumentException("no live " + type.Name);
         if (member is FieldInfo f) return f.GetValue(f.IsStatic ? null : target);
         if (member is PropertyInfo prop) return prop.GetMethod == null ? null : prop.GetValue(prop.GetMethod.IsStatic ? null : target);
         var owner = target as GameObject ?? (target as Component)?.gameObject;
@@ -260,7 +276,7 @@ public static class Commands
     // The controls under an object as an indented tree: names, texts, input texts, toggles, dropdowns, buttons, inactive objects.
     public static string Show(object target)
     {
-        var go = target as GameObject ?? (target as Component)?.gameObject ?? throw new ArgumentException("nothing to show");
+        var go = target as GameObject ?? (target as Component)?.gameObject ?? throw new ArgumentException(target + " is no object");
         var text = new StringBuilder();
         Show(go, 0, text);
         return text.ToString();
@@ -280,7 +296,8 @@ public static class Commands
                 case Toggle t: text.Append(t.isOn ? " [x]" : " [ ]").Append(t.interactable ? "" : " (disabled)"); break;
                 case Dropdown d: text.Append(" [dropdown ").Append(d.value).Append(d.value >= 0 && d.value < d.options.Count ? ": " + d.options[d.value].text : "").Append(']'); break;
                 case Button b: text.Append(b.interactable ? " [button]" : " [button, disabled]"); break;
-                case Transform _: case Image _: break;
+                case Image i: if (!i.color.Equals(Color.white)) text.Append(' ').Append(i.color); break;
+                case Transform _: break;
                 default: if (c.GetType().Name != go.name && c.GetType().Assembly != typeof(GameObject).Assembly) text.Append(" {").Append(c.GetType().Name).Append('}'); break;
             }
         }

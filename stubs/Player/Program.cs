@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
-using UnityEngine;
 
 public static class Program
 {
@@ -23,7 +22,7 @@ public static class Program
 
         while (true)
         {
-            EngineLoop.Frame();
+            Commands.Frame();
             if (lines.TryTake(out var line, 33))
             {
                 if (!Commands.Execute(line)) break;

@@ -110,6 +110,11 @@ public static class Scene
         var settings = Singletons[typeof(SettingsWindow)];
         foreach (var tab in new[] { "AboutTab", "NetworkTab" }) Add(Get<GameObject>(settings, tab), typeof(SettingsTab));
         Add(Child(Get<Button>(Singletons[typeof(PlaybackControls)], "btnOutputEnabled").gameObject, "Icon"), typeof(Text));
+        // Screen-space canvas: world positions are screen positions (Input.mousePosition); the chart lays out its pills.
+        ((RectTransform)Canvas.transform).sizeDelta = new Vector2(1280, 800);
+        Canvas.transform.position = new Vector3(640, 400);
+        var chart = (ChartContent)Singletons[typeof(ChartContent)];
+        ((RectTransform)chart.chart_pills).sizeDelta = ((RectTransform)chart.layout_targets).sizeDelta = new Vector2(1000, 200);
         var manager = (NetworkManager)Add(new GameObject("NetworkManager"), typeof(NetworkManager));
         var player = new GameObject("Player");
         Fields(Add(player, typeof(NetworkInterface)));

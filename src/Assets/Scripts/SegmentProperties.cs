@@ -1744,7 +1744,7 @@ namespace SWG_Wave {
                         // If epsilon selected
                         if (HasSweepType(name))
                         {
-                            if (propertyList.getPropertyAsString(prop.SweepType.Name) == "log")
+                            if (propertyList.getPropertyAsString(prop.SweepType.Name) == "LOG")
                             {
                                 if (name.Contains(Amplitude.Name))
                                 {

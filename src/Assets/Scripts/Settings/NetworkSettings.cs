@@ -7,7 +7,7 @@ public class NetworkSettings : Settings<NetworkSettings> {
 	public string address = string.Empty;
 	public string netmask = string.Empty;
 	public int LANPortNumber = 5050;
-	public char LAN_EOL = '\n';
+	public char LAN_EOL = '|';
 
 	// The port, the name and the address take effect when the instrument restarts; the EOL and the NetBIOS name at once
 	protected override void Apply() {

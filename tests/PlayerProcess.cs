@@ -18,6 +18,11 @@ public sealed class PlayerProcess : IDisposable
     {
         ownData = dataDir == null;
         DataDir = dataDir ?? Directory.CreateTempSubdirectory("swg-test-").FullName;
+        // A 3110 listens for LAN remote control on the port in its settings (5050 by default): players run in
+        // parallel, so each new 3110 gets a free port saved in its settings, as a user would have set it
+        var prefs = System.IO.Path.Combine(DataDir, "PlayerPrefs.json");
+        if (on3110 && !File.Exists(prefs))
+            File.WriteAllText(prefs, "{\"NetworkSettings\":\"{\\\"LANPortNumber\\\":" + FreePort() + "}\"}");
         var start = new ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardInput = true,
@@ -38,6 +43,16 @@ public sealed class PlayerProcess : IDisposable
     }
 
     public string Output { get { lock (output) return output.ToString(); } }
+
+    // A TCP port no one listens on now
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     void Append(string line)
     {

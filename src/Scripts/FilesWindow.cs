@@ -167,7 +167,10 @@ public partial class FilesWindow : MonoBehaviour
 
         //Remove all old file and folder prefabs from the scrollbox first
         foreach (Transform child in FileList.transform)
+        {
+            child.gameObject.SetActive(false); //Destroyed at the frame's end: out of the selection now
             Destroy(child.gameObject);
+        }
 
         try
         {

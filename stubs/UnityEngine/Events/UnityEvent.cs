@@ -17,8 +17,8 @@ namespace UnityEngine.Events
         protected void Remove(Delegate listener) { lock (listeners) listeners.Remove(listener); }
         public void RemoveAllListeners() { lock (listeners) listeners.Clear(); }
 
-        // Invoking goes over a copy, so listeners may add or remove listeners.
-        protected Delegate[] Listeners() { lock (listeners) return listeners.ToArray(); }
+        // Invoking goes over a copy, so listeners may add or remove listeners; a listener of a destroyed Object is skipped.
+        protected Delegate[] Listeners() { lock (listeners) return listeners.FindAll(d => !(d.Target is Object o) || o != null).ToArray(); }
     }
 
     public class UnityEvent : UnityEventBase

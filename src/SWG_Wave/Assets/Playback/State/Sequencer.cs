@@ -310,6 +310,7 @@ public static class Sequencer
             var sine = new SWG_Wave.Segment();
             SineDescriptors = sine.descriptors;
             SineDescriptors.setProperty("type", "AWG");
+            SineDescriptors.setProperty("sub_type", "periodic");
             SineDescriptors.setProperty("enabled", (bool)true);
             SineAmplitude = DEFAULT_SINE_AMPLITUDE;
             SineFrequency = SWG_Wave.SegmentProperties.Frequency.DefaultValue;

@@ -1,0 +1,168 @@
+// Issue 10: LAN remote control on the instrument (Delphi and LabVIEW clients), the NetBIOS name, SocketCommon's message framing.
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+[Collection("NetBIOS")] // a 3110 with a host name holds UDP 137, as SettingsTests' does: never at once
+public class RemoteControlTests
+{
+    // On a 3110 whose LAN port was set in the settings and that was restarted, as the settings ask, with a client connected
+    static void OnInstrument(System.Action<PlayerProcess, NetworkStream> test)
+    {
+        using (var setup = new PlayerProcess(true))
+        {
+            int port = PlayerProcess.FreePort();
+            setup.Send("set SettingsWindow.txtLANComPort " + port, "call SettingsWindow SaveSettings");
+            setup.Finish();
+            using (var player = new PlayerProcess(true, setup.DataDir))
+            using (var client = new TcpClient())
+            {
+                Assert.True(player.WaitFor("Socket Server Started!"));
+                client.Connect(IPAddress.Loopback, port);
+                client.GetStream().ReadTimeout = 10000;
+                test(player, client.GetStream());
+            }
+        }
+    }
+
+    static void Write(Stream stream, string text)
+    {
+        stream.Write(Encoding.UTF8.GetBytes(text));
+    }
+
+    // Sends the text and reads until the answer ends with the end
+    static string Ask(NetworkStream lan, string text, string end)
+    {
+        Write(lan, text);
+        var answer = new StringBuilder();
+        var buffer = new byte[65536];
+        while (!answer.ToString().EndsWith(end))
+        {
+            int read = lan.Read(buffer);
+            Assert.True(read > 0, "closed after " + answer);
+            answer.Append(Encoding.UTF8.GetString(buffer, 0, read));
+        }
+        return answer.ToString();
+    }
+
+    [Fact]
+    public void DelphiClientGetsTheRunStateStartsPlaybackAndContinuesALanTrigger()
+    {
+        OnInstrument((player, lan) =>
+        {
+            Assert.Equal("ACK|Complete:0|", Ask(lan, "GetRunState|", "|Complete:0|"));
+
+            // a LAN trigger waiting for "GO*", then a sine
+            player.Send("call SequenceRequest SequenceAddSegment 6 0", "call SequenceRequest SequenceAddSegment 0 1",
+                "set SegmentPill[0].Toggle true", "call SegmentPill[0] onClick",
+                "set trigger_type.PropDropdown lan", "set trigger_lan_string.InputField GO*", "show SegmentPillContainer");
+            Assert.True(player.WaitFor("2. Sine"));
+            Assert.Equal("ACK|Complete:|", Ask(lan, "Start|", "|Complete:|"));
+            Assert.True(player.WaitFor("State Changed: PLAYING"));
+            // "ack" gets no answer
+            Assert.Equal("ACK|Complete:2|", Ask(lan, "ack|GetRunState|", "|Complete:2|"));
+
+            // the generator plays the trigger: other messages are acknowledged and resume it when they match
+            player.Send("set Serial.Reply {\"TYPE\":\"OK\",\"VALUE\":\"0\",\"LOOP_ID\":\"\"}");
+            Assert.True(player.WaitFor("trigger_lan_output_address"));
+            Assert.Equal("ACK|", Ask(lan, "Hello|", "ACK|"));
+            Assert.True(player.WaitFor("Could not match 'Hello'"));
+            Assert.DoesNotContain("PLAYING: Triggering", player.Output);
+            Assert.Equal("ACK|", Ask(lan, "GO now|", "ACK|"));
+            Assert.True(player.WaitFor("PLAYING: Triggering"));
+        });
+    }
+
+    [Fact]
+    public void LabVIEWClientListsLoadsAndHearsDataAndErrors()
+    {
+        OnInstrument((player, lan) =>
+        {
+            string docs = System.IO.Path.Combine(player.DataDir, "Standards Waveform Generator");
+            player.Send("call SequenceRequest SequenceAddSegment 0 0", "call FileRequest FileSaveAs \"" + docs + "/seq1.swg\"",
+                "call SequenceRequest SequenceNew", "show SegmentPillContainer");
+            Assert.True(player.WaitFor("> show SegmentPillContainer"));
+
+            Write(lan, "Settings|");
+            string list = Ask(lan, "FileList " + docs + "|", "}|");
+            Assert.StartsWith("FileList: {", list);
+            Assert.Contains("\"seq1.swg\"", list);
+            Assert.Contains("\"Test Reports\"", list);
+
+            string data = Ask(lan, "FileLoad " + docs + "/seq1.swg|", "\"}|");
+            Assert.StartsWith("LabVIEWData: {", data);
+            Assert.Contains("seq1\"", data);
+            Assert.Contains("\"Sequence\":\"\"", Ask(lan, "FileLoad|", "\"}|"));
+
+            Assert.StartsWith("Error: Cannot load " + docs + "/none.swg", Ask(lan, "FileLoad " + docs + "/none.swg|", "|"));
+        });
+    }
+
+    [Fact]
+    public void NetBiosQueryForTheHostNameIsAnsweredWithThisMachinesAddress()
+    {
+        using (var player = new PlayerProcess(true))
+        using (var udp = new UdpClient())
+        {
+            player.Send("set SettingsWindow.txtHostname swg-bench", "call SettingsWindow SaveSettings");
+            Assert.True(player.WaitFor("Dialog: SettingsWindow"));
+            udp.Client.ReceiveTimeout = 1000;
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            byte[] answer = null;
+            for (int i = 0; i < 5 && answer == null; i++)
+            {
+                udp.Send(Query("SWG-BENCH"), new IPEndPoint(IPAddress.Loopback, 137));
+                try { answer = udp.Receive(ref from); } catch (SocketException) { }
+            }
+
+            Assert.NotNull(answer);
+            Assert.Equal(new byte[] { 0x12, 0x34, 0x85, 0x00, 0, 0, 0, 1 }, answer.Take(8));
+            var address = new IPAddress(answer.TakeLast(4).ToArray());
+            Assert.Contains(address, System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address));
+
+            udp.Send(Query("OTHER"), new IPEndPoint(IPAddress.Loopback, 137));
+            Assert.Throws<SocketException>(() => udp.Receive(ref from));
+        }
+    }
+
+    // A NetBIOS name query (RFC 1002): header, the first-level encoded name with suffix 0, type NB, class IN
+    static byte[] Query(string name)
+    {
+        var query = new byte[] { 0x12, 0x34, 0x01, 0x10, 0, 1, 0, 0, 0, 0, 0, 0, 32 }.ToList();
+        foreach (char c in name.PadRight(15) + "\0")
+            query.AddRange(new[] { (byte)('A' + (c >> 4)), (byte)('A' + (c & 15)) });
+        query.AddRange(new byte[] { 0, 0, 0x20, 0, 1 });
+        return query.ToArray();
+    }
+
+    [Fact]
+    public void SocketServerFramesMessagesByTheEolAcrossReads()
+    {
+        var received = new BlockingCollection<string>();
+        var server = new SocketServer();
+        server.ReceivedMessage += (socket, message) => received.Add(message);
+        int port = PlayerProcess.FreePort();
+        server.StartServer(port);
+        using (var client = new TcpClient("127.0.0.1", port))
+        {
+            // one message split across two reads, then the rest of one and the start of the next, then two in one read
+            foreach (var chunk in new[] { "GetRun", "State|Sta", "rt|", "Pause|Stop|" })
+            {
+                Write(client.GetStream(), chunk);
+                Thread.Sleep(200);
+            }
+            foreach (var expected in new[] { "GetRunState", "Start", "Pause", "Stop" })
+            {
+                Assert.True(received.TryTake(out var message, 5000));
+                Assert.Equal(expected, message);
+            }
+            server.StopServer();
+        }
+    }
+}

@@ -54,6 +54,31 @@ public sealed class PlayerProcess : IDisposable
         return port;
     }
 
+    // A LAN client's request: writes the text and reads until the answer ends with the end
+    public static string Ask(System.Net.Sockets.NetworkStream lan, string text, string end)
+    {
+        lan.Write(Encoding.UTF8.GetBytes(text));
+        var answer = new StringBuilder();
+        var buffer = new byte[65536];
+        while (!answer.ToString().EndsWith(end))
+        {
+            int read = lan.Read(buffer);
+            Xunit.Assert.True(read > 0, "closed after " + answer);
+            answer.Append(Encoding.UTF8.GetString(buffer, 0, read));
+        }
+        return answer.ToString();
+    }
+
+    // A NetBIOS name query (RFC 1002): header, the first-level encoded name with suffix 0, type NB, class IN
+    public static byte[] NetBiosQuery(string name)
+    {
+        var query = new System.Collections.Generic.List<byte> { 0x12, 0x34, 0x01, 0x10, 0, 1, 0, 0, 0, 0, 0, 0, 32 };
+        foreach (char c in name.PadRight(15) + "\0")
+            query.AddRange(new[] { (byte)('A' + (c >> 4)), (byte)('A' + (c & 15)) });
+        query.AddRange(new byte[] { 0, 0, 0x20, 0, 1 });
+        return query.ToArray();
+    }
+
     void Append(string line)
     {
         if (line != null) lock (output) output.AppendLine(line);

@@ -35,45 +35,30 @@ public class RemoteControlTests
         stream.Write(Encoding.UTF8.GetBytes(text));
     }
 
-    // Sends the text and reads until the answer ends with the end
-    static string Ask(NetworkStream lan, string text, string end)
-    {
-        Write(lan, text);
-        var answer = new StringBuilder();
-        var buffer = new byte[65536];
-        while (!answer.ToString().EndsWith(end))
-        {
-            int read = lan.Read(buffer);
-            Assert.True(read > 0, "closed after " + answer);
-            answer.Append(Encoding.UTF8.GetString(buffer, 0, read));
-        }
-        return answer.ToString();
-    }
-
     [Fact]
     public void DelphiClientGetsTheRunStateStartsPlaybackAndContinuesALanTrigger()
     {
         OnInstrument((player, lan) =>
         {
-            Assert.Equal("ACK|Complete:0|", Ask(lan, "GetRunState|", "|Complete:0|"));
+            Assert.Equal("ACK|Complete:0|", PlayerProcess.Ask(lan, "GetRunState|", "|Complete:0|"));
 
             // a LAN trigger waiting for "GO*", then a sine
             player.Send("call SequenceRequest SequenceAddSegment 6 0", "call SequenceRequest SequenceAddSegment 0 1",
                 "set SegmentPill[0].Toggle true", "call SegmentPill[0] onClick",
                 "set trigger_type.PropDropdown lan", "set trigger_lan_string.InputField GO*", "show SegmentPillContainer");
             Assert.True(player.WaitFor("2. Sine"));
-            Assert.Equal("ACK|Complete:|", Ask(lan, "Start|", "|Complete:|"));
+            Assert.Equal("ACK|Complete:|", PlayerProcess.Ask(lan, "Start|", "|Complete:|"));
             Assert.True(player.WaitFor("State Changed: PLAYING"));
             // "ack" gets no answer
-            Assert.Equal("ACK|Complete:2|", Ask(lan, "ack|GetRunState|", "|Complete:2|"));
+            Assert.Equal("ACK|Complete:2|", PlayerProcess.Ask(lan, "ack|GetRunState|", "|Complete:2|"));
 
             // the generator plays the trigger: other messages are acknowledged and resume it when they match
             player.Send("set Serial.Reply {\"TYPE\":\"OK\",\"VALUE\":\"0\",\"LOOP_ID\":\"\"}");
             Assert.True(player.WaitFor("trigger_lan_output_address"));
-            Assert.Equal("ACK|", Ask(lan, "Hello|", "ACK|"));
+            Assert.Equal("ACK|", PlayerProcess.Ask(lan, "Hello|", "ACK|"));
             Assert.True(player.WaitFor("Could not match 'Hello'"));
             Assert.DoesNotContain("PLAYING: Triggering", player.Output);
-            Assert.Equal("ACK|", Ask(lan, "GO now|", "ACK|"));
+            Assert.Equal("ACK|", PlayerProcess.Ask(lan, "GO now|", "ACK|"));
             Assert.True(player.WaitFor("PLAYING: Triggering"));
         });
     }
@@ -89,17 +74,17 @@ public class RemoteControlTests
             Assert.True(player.WaitFor("> show SegmentPillContainer"));
 
             Write(lan, "Settings|");
-            string list = Ask(lan, "FileList " + docs + "|", "}|");
+            string list = PlayerProcess.Ask(lan, "FileList " + docs + "|", "}|");
             Assert.StartsWith("FileList: {", list);
             Assert.Contains("\"seq1.swg\"", list);
             Assert.Contains("\"Test Reports\"", list);
 
-            string data = Ask(lan, "FileLoad " + docs + "/seq1.swg|", "\"}|");
+            string data = PlayerProcess.Ask(lan, "FileLoad " + docs + "/seq1.swg|", "\"}|");
             Assert.StartsWith("LabVIEWData: {", data);
             Assert.Contains("seq1\"", data);
-            Assert.Contains("\"Sequence\":\"\"", Ask(lan, "FileLoad|", "\"}|"));
+            Assert.Contains("\"Sequence\":\"\"", PlayerProcess.Ask(lan, "FileLoad|", "\"}|"));
 
-            Assert.StartsWith("Error: Cannot load " + docs + "/none.swg", Ask(lan, "FileLoad " + docs + "/none.swg|", "|"));
+            Assert.StartsWith("Error: Cannot load " + docs + "/none.swg", PlayerProcess.Ask(lan, "FileLoad " + docs + "/none.swg|", "|"));
         });
     }
 
@@ -116,7 +101,7 @@ public class RemoteControlTests
             byte[] answer = null;
             for (int i = 0; i < 5 && answer == null; i++)
             {
-                udp.Send(Query("SWG-BENCH"), new IPEndPoint(IPAddress.Loopback, 137));
+                udp.Send(PlayerProcess.NetBiosQuery("SWG-BENCH"), new IPEndPoint(IPAddress.Loopback, 137));
                 try { answer = udp.Receive(ref from); } catch (SocketException) { }
             }
 
@@ -126,19 +111,9 @@ public class RemoteControlTests
             Assert.Contains(address, System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address));
 
-            udp.Send(Query("OTHER"), new IPEndPoint(IPAddress.Loopback, 137));
+            udp.Send(PlayerProcess.NetBiosQuery("OTHER"), new IPEndPoint(IPAddress.Loopback, 137));
             Assert.Throws<SocketException>(() => udp.Receive(ref from));
         }
-    }
-
-    // A NetBIOS name query (RFC 1002): header, the first-level encoded name with suffix 0, type NB, class IN
-    static byte[] Query(string name)
-    {
-        var query = new byte[] { 0x12, 0x34, 0x01, 0x10, 0, 1, 0, 0, 0, 0, 0, 0, 32 }.ToList();
-        foreach (char c in name.PadRight(15) + "\0")
-            query.AddRange(new[] { (byte)('A' + (c >> 4)), (byte)('A' + (c & 15)) });
-        query.AddRange(new byte[] { 0, 0, 0x20, 0, 1 });
-        return query.ToArray();
     }
 
     [Fact]

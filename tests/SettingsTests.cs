@@ -98,7 +98,7 @@ public class SettingsTests : IDisposable
         var o = Run("set SettingsWindow.txtHostname x\ncall SettingsWindow SaveSettings\nshow lblSerialNumber\n"
             + "set SettingsWindow.txtHostname lab-swg\nset SettingsWindow.txtLANComPort " + port + "\nset SettingsWindow.txtLANEOLCharacter ;\n"
             + "call SettingsWindow SaveSettings\nshow lblSerialNumber\n"
-            + "call NBNSQueryResponder Answer " + NameQuery("lab-swg") + "\ncall NBNSQueryResponder Answer " + NameQuery("other"), true);
+            + "call NBNSQueryResponder Answer " + string.Join(",", PlayerProcess.NetBiosQuery("LAB-SWG")) + "\ncall NBNSQueryResponder Answer " + string.Join(",", PlayerProcess.NetBiosQuery("OTHER")), true);
         Assert.Contains("lblSerialNumber \"\"", o);
         Assert.Contains("lblSerialNumber \"lab-swg\"", o);
         Assert.Equal(1, Count(o, "Dialog: SettingsWindow: Please wait at least a minute and then reboot"));
@@ -112,34 +112,13 @@ public class SettingsTests : IDisposable
             {
                 var stream = client.GetStream();
                 stream.ReadTimeout = 10000;
-                Assert.Equal("ACK;Complete:0;", Ask(stream, "GetRunState;"));
+                Assert.Equal("ACK;Complete:0;", PlayerProcess.Ask(stream, "GetRunState;", "Complete:0;"));
                 player.Send("set SettingsWindow.txtLANEOLCharacter #", "call SettingsWindow SaveSettings", "show txtLANEOLCharacter");
                 Assert.True(player.WaitFor("txtLANEOLCharacter [input \"#\"]"), player.Output);
-                Assert.Equal("ACK#Complete:0#", Ask(stream, "GetRunState#"));
+                Assert.Equal("ACK#Complete:0#", PlayerProcess.Ask(stream, "GetRunState#", "Complete:0#"));
             }
             player.Finish();
         }
-    }
-
-    // Sends a remote control request and reads the reply up to its completion.
-    static string Ask(NetworkStream stream, string request)
-    {
-        stream.Write(Encoding.UTF8.GetBytes(request));
-        var reply = "";
-        var buffer = new byte[256];
-        for (int n = 1; n > 0 && !reply.Contains("Complete:0" + request[^1]); reply += Encoding.UTF8.GetString(buffer, 0, n))
-            n = stream.Read(buffer, 0, buffer.Length);
-        return reply;
-    }
-
-    // A NetBIOS name query (header, the first-level encoded name, type NB, class IN) as the Player's byte list.
-    static string NameQuery(string name)
-    {
-        var bytes = new byte[] { 0x12, 0x34, 0x01, 0x10, 0, 1, 0, 0, 0, 0, 0, 0, 32 }.ToList();
-        foreach (char c in name.ToUpperInvariant().PadRight(15) + "\0")
-            bytes.AddRange(new[] { (byte)('A' + (c >> 4)), (byte)('A' + (c & 15)) });
-        bytes.AddRange(new byte[] { 0, 0, 0x20, 0, 1 });
-        return string.Join(",", bytes);
     }
 
     [Fact]

@@ -90,22 +90,28 @@ static public class FileRequest
 
     static public void FileCopyFile(string from, string to)
     {
-        NetworkInterface.SendRequest(NetworkPacket.MsgType.FILE_COPY_FILE, JsonConvert.SerializeObject(new string[] { from, to }));
+        SendFromTo(NetworkPacket.MsgType.FILE_COPY_FILE, from, to);
     }
 
     static public void FileCopyDirectory(string from, string to)
     {
-        NetworkInterface.SendRequest(NetworkPacket.MsgType.FILE_COPY_DIRECTORY, JsonConvert.SerializeObject(new string[] { from, to }));
+        SendFromTo(NetworkPacket.MsgType.FILE_COPY_DIRECTORY, from, to);
     }
 
     static public void FileMoveFile(string from, string to)
     {
-        NetworkInterface.SendRequest(NetworkPacket.MsgType.FILE_MOVE_FILE, JsonConvert.SerializeObject(new string[] { from, to }));
+        SendFromTo(NetworkPacket.MsgType.FILE_MOVE_FILE, from, to);
     }
 
     static public void FileMoveDirectory(string from, string to)
     {
-        NetworkInterface.SendRequest(NetworkPacket.MsgType.FILE_MOVE_DIRECTORY, JsonConvert.SerializeObject(new string[] { from, to }));
+        SendFromTo(NetworkPacket.MsgType.FILE_MOVE_DIRECTORY, from, to);
+    }
+
+    // A copy or move: the JSON [from, to] the host parses
+    static private void SendFromTo(NetworkPacket.MsgType type, string from, string to)
+    {
+        NetworkInterface.SendRequest(type, JsonConvert.SerializeObject(new string[] { from, to }));
     }
 
     static public void FileUnmount()

@@ -24,8 +24,6 @@ namespace UnityEngine.Networking
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        uint dirtyBits;
-
         public bool isServer { get; internal set; }
         public bool isLocalPlayer { get; internal set; }
         protected bool syncVarHookGuard { get; set; }
@@ -36,7 +34,6 @@ namespace UnityEngine.Networking
         {
             if (EqualityComparer<T>.Default.Equals(field, value)) return;
             field = value;
-            dirtyBits |= dirtyBit;
         }
     }
 

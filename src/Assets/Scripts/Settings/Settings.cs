@@ -12,7 +12,12 @@ public abstract class Settings<T> where T : Settings<T>, new() {
 	// The values last loaded or synced, as JSON
 	private static string Synced;
 
-	public static T instance = Read(new T(), PlayerPrefs.GetString(typeof(T).Name, JsonConvert.SerializeObject(new T())));
+	public static T instance = Read(new T(), Saved);
+
+	// The persisted values, the factory ones when none were saved
+	private static string Saved { get { return PlayerPrefs.GetString(typeof(T).Name, Factory); } }
+
+	private static string Factory { get { return JsonConvert.SerializeObject(new T()); } }
 
 	// Whether the values of the last BeginSync differed from the last loaded or synced ones
 	public static bool ChangesInLastSync { get; private set; }
@@ -44,12 +49,12 @@ public abstract class Settings<T> where T : Settings<T>, new() {
 
 	// Loads the persisted values (the factory ones when none were saved) and applies them
 	public void InitializeServer() {
-		Read((T)this, PlayerPrefs.GetString(typeof(T).Name, JsonConvert.SerializeObject(new T())));
+		Read((T)this, Saved);
 		Apply();
 	}
 
 	// Shows the factory values until they are saved (synced)
 	public void ResetToFactory() {
-		JsonConvert.PopulateObject(JsonConvert.SerializeObject(new T()), this, ReadSettings);
+		JsonConvert.PopulateObject(Factory, this, ReadSettings);
 	}
 }

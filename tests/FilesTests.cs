@@ -82,6 +82,16 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
+    public void AFolderPastedIntoItselfIsCopiedOnce()
+    {
+        Run("set FileListItem[0].Toggle true\ncall FilesWindow OnCopyClick\n" + DoubleClick(0) + "\ncall FilesWindow OnPasteClick", "Alpha/Sub/f.swg");
+
+        Assert.Equal(new[] { At("Alpha/Alpha"), At("Alpha/Alpha/Sub"), At("Alpha/Sub") },
+            Directory.GetDirectories(At("Alpha"), "*", SearchOption.AllDirectories).OrderBy(d => d));
+        Assert.True(File.Exists(At("Alpha/Alpha/Sub/f.swg")));
+    }
+
+    [Fact]
     public void SaveAsWritesTheSwgAndOffersTheLoadedName()
     {
         var output = Run("call SequenceRequest SequenceAddSegment 0 0\n" + DoubleClick(0) + "\ncall FilesWindow OnSaveAsClick\nset DialogManager.txtInput s1\ncall DialogManager OnOkClick\n"

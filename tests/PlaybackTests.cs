@@ -81,6 +81,15 @@ public class PlaybackTests
     }
 
     [Fact]
+    public void RemainingTimeRightAfterEachPlayHasTheWholeDurationAsItsTotal()
+    {
+        // 12.5 s and 1 s; the default reply's time (128 s) is past the end
+        var o = OnInstrument(Add(0, 0), Add(3, 1), Select(0), "set duration.InputField 12500", Play, "wait 1.5\nshow PlaybackStatus", Stop,
+            Play, "wait 1.5\nshow PlaybackStatus");
+        Assert.Equal(2, Count(o, "lblTime \"Remaining: 0s of 14s\""));
+    }
+
+    [Fact]
     public void FramesCarryEveryShapeWithTheGainTrimAndNoAmplitudeWithTheOutputOff()
     {
         using (var player = new PlayerProcess(true))
@@ -145,13 +154,17 @@ public class PlaybackTests
     {
         using (var player = new PlayerProcess(true))
         {
-            string template = System.IO.Path.Combine(player.DataDir, "template.swg");
-            player.Send(Add(0, 0), Add(4, 1), "call FileRequest FileSaveAs " + template, "call SequenceRequest SequenceNew",
+            // the template holds a template, saved relative to it
+            string template = System.IO.Path.Combine(player.DataDir, "template.swg"), inner = System.IO.Path.Combine(player.DataDir, "sub", "inner.swg");
+            player.Send(Add(5, 0), "call FileRequest FileNewFolder " + System.IO.Path.GetDirectoryName(inner), "call FileRequest FileSaveAs " + inner,
+                "call SequenceRequest SequenceNew", Add(0, 0), Add(4, 1), Add(9, 2), Select(2), "set template_path.InputField " + inner,
+                "call FileRequest FileSaveAs " + template, "call SequenceRequest SequenceNew",
                 Add(3, 0), Add(9, 1), Select(1), "set template_path.InputField " + template, Play);
             Assert.True(player.WaitFor(Cached));
             player.Finish();
             InOrder(player.Output, "F:T,SA:0.5,EA:0.5,SF:1000,EF:1000,P:0,SO:0,EO:0,D:1000,I:0,L:<ETX>",
-                "F:S,SA:0.5,EA:0.5,SF:1000,EF:1000,P:0,SO:0,EO:0,D:1000,I:1.0,L:<ETX>", "F:Q,SA:0.5,EA:0.5,SF:1000,EF:1000,P:0,SO:0,EO:0,D:1000,I:1.1,L:<ETX>");
+                "F:S,SA:0.5,EA:0.5,SF:1000,EF:1000,P:0,SO:0,EO:0,D:1000,I:1.0,L:<ETX>", "F:Q,SA:0.5,EA:0.5,SF:1000,EF:1000,P:0,SO:0,EO:0,D:1000,I:1.1,L:<ETX>",
+                "F:W,SA:0.5,EA:0.5,SF:1000,EF:1000,P:0,SO:0,EO:0,D:1000,I:1.2.0,L:<ETX>");
         }
     }
 

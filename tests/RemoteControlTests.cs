@@ -85,6 +85,10 @@ public class RemoteControlTests
             Assert.Contains("\"Sequence\":\"\"", PlayerProcess.Ask(lan, "FileLoad|", "\"}|"));
 
             Assert.StartsWith("Error: Cannot load " + docs + "/none.swg", PlayerProcess.Ask(lan, "FileLoad " + docs + "/none.swg|", "|"));
+
+            // no folder: an error, and the program goes on
+            Assert.StartsWith("Error: Cannot list : no such folder|", PlayerProcess.Ask(lan, "FileList|", "FileList: null|"));
+            Assert.Equal("ACK|Complete:0|", PlayerProcess.Ask(lan, "GetRunState|", "|Complete:0|"));
         });
     }
 

@@ -193,6 +193,17 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void AResponseHandlersErrorIsLoggedAndLaterResponsesStillArrive()
+    {
+        // B, C and D keep their one default goal for three data: iteration 2 cannot show them (RefreshVariables throws)
+        var (o, _) = PlayerProcess.Run(ScriptedLoop.Replace("set var_b_goal.InputField 0,0,0\nset var_c_goal.InputField 0,0,0\nset var_d_goal.InputField 0,0,0\n", "")
+            + "call PropertiesHeader btnCalibrateSegment\ncall SegmentCalibrationWindow OnRunCalibrationTestClick\ncall SegmentCalibrationWindow OnNextLoopClick\n"
+            + "call SegmentCalibrationWindow OnRunCalibrationTestClick\nwait 0.5\ncall SequenceRequest SequenceAddSegment 0 3\nshow SegmentPillContainer\nquit\n", true, data);
+        Assert.Contains("Exception: IndexOutOfRangeException", o);
+        Assert.Contains("lblSegmentPill \"4. Sine\"", o);
+    }
+
+    [Fact]
     public void AboutShowsVersionsAddressAndSerialNumberAndUpdateCheckStartsTheUpdater()
     {
         var o = Run("set Serial.Reply {\"TYPE\":\"OK\",\"VALUE\":\"SWG 3110 2.3.4567\",\"LOOP_ID\":\"\"}\nwait 5.2\n"

@@ -84,9 +84,18 @@ public partial class NetworkInterface
 		RpcSendFragmentToClient(fragment);
 	}
 
+	// As in UNET, where each RPC is a message of its own: a handler's exception is logged and goes no further
 	public void CallRpcReassembleAndProcessResponse()
 	{
-		RpcReassembleAndProcessResponse();
+		try
+		{
+			RpcReassembleAndProcessResponse();
+		}
+		catch (System.Exception e)
+		{
+			UnityEngine.Debug.LogException(e);
+			ReceivedFragments = new System.Text.StringBuilder();
+		}
 	}
 
 	/// <summary>
@@ -103,8 +112,8 @@ public partial class NetworkInterface
 		if (packet.Data is JValue)
 			packet.Data = ((JValue)packet.Data).Value;
 
-		// Whether this client made the request
-		bool ownRequest = packet.ClientID == clientID;
+		// Whether this client made the request (the RPCs run on this client's copy of the host's player object)
+		bool ownRequest = packet.ClientID == ClientInstance.clientID;
 
 		switch (packet.Type)
 		{

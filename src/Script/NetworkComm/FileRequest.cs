@@ -16,8 +16,11 @@ static public class FileRequest
         public string path;
         public string name;
         public string parent;
-        public string[] folders;
-        public string[] files;
+        private string[] folderNames, fileNames;
+
+        // The names of its folders and files: a listing from the host holds them, else they are read from the disk when asked for
+        public string[] folders { get { return folderNames ?? (folderNames = Names(Directory.GetDirectories(path))); } set { folderNames = value; } }
+        public string[] files { get { return fileNames ?? (fileNames = Names(Directory.GetFiles(path))); } set { fileNames = value; } }
 
         [JsonConstructor]
         private Folder()
@@ -29,8 +32,6 @@ static public class FileRequest
             this.path = path;
             name = System.IO.Path.GetFileName(path);
             parent = path == Environment.DocumentsPath ? string.Empty : System.IO.Path.GetDirectoryName(path);
-            folders = Names(Directory.GetDirectories(path));
-            files = Names(Directory.GetFiles(path));
         }
 
         private static string[] Names(string[] paths)
@@ -127,8 +128,16 @@ static public class FileRequest
 
     // Host side
 
+    /// <summary>
+    /// The listing of a folder (its names are read as it is sent); null, with a warning, for a path that is no folder.
+    /// </summary>
     static public Folder FileList(string path)
     {
+        if (!Directory.Exists(path))
+        {
+            Debug.LogWarning("Cannot list " + path + ": no such folder");
+            return null;
+        }
         return new Folder(path);
     }
 
@@ -176,10 +185,12 @@ static public class FileRequest
 
     static public void DirectoryCopy(string from, string to)
     {
+        // Listed before the destination is made: a folder pasted into itself is copied once
+        string[] files = Directory.GetFiles(from), folders = Directory.GetDirectories(from);
         Directory.CreateDirectory(to);
-        foreach (string file in Directory.GetFiles(from))
+        foreach (string file in files)
             File.Copy(file, System.IO.Path.Combine(to, System.IO.Path.GetFileName(file)));
-        foreach (string folder in Directory.GetDirectories(from))
+        foreach (string folder in folders)
             DirectoryCopy(folder, System.IO.Path.Combine(to, System.IO.Path.GetFileName(folder)));
     }
 }

@@ -711,7 +711,7 @@ public static class Sequencer
                                 break;
                             case "template_playback":
                                 string path = segment.descriptors.getPropertyAsString("template_path");
-                                var wav = SWG_Wave.Wave.loadWaveFile(path);
+                                var wav = FileRequest.ConvertPathsInWave(SWG_Wave.Wave.loadWaveFile(path), path, false);
                                 Traverse(wav.segments, segmentID + ".");
                                 break;
                             case "simple_loop":
@@ -1579,10 +1579,16 @@ public static class Sequencer
             private set;
         }
 
-        public SequenceAnalyzer(SWG_Wave.SegmentList segments) : base(segments)
+        public SequenceAnalyzer(SWG_Wave.SegmentList segments) : base(Reset(segments))
+        {
+        }
+
+        // The totals are reset before the base constructor starts the walk that adds them up
+        private static SWG_Wave.SegmentList Reset(SWG_Wave.SegmentList segments)
         {
             TotalDuration = 0;
             TotalSegments = 0;
+            return segments;
         }
 
         protected override void AddWave(SWG_Wave.Segment segment, string x, string y, string z)

@@ -193,10 +193,9 @@ public class ChartContent : MonoBehaviour
 	// The segment pills are moved too unless the caller has moved them already.
 	public void MoveSegments(List<int> indices, int position, bool move_pills)
 		{
-		foreach (int i in indices)
+		foreach (Segment segment in indices.Select(i => segments[i]).ToList())
 			{
-			Segment segment = segments[i];
-			segments.RemoveAt(i);
+			segments.Remove(segment);
 			segments.Insert(position, segment);
 			}
 		if (move_pills) SegmentPillContainer.instance.MovePills(indices, position);

@@ -157,9 +157,9 @@ public class ChartToggle : MonoBehaviour
 
 	public void onDragEnd()
 		{
+		dragging = false;
 		if (UnsafeToDrag) return;
 
-		dragging = false;
 		GetComponent<Toggle>().isOn = true;
 
 		// Update before sending a request to make things appear responsive

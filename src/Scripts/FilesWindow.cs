@@ -83,7 +83,7 @@ public partial class FilesWindow : MonoBehaviour
 
     void Update()
     {
-        if(RepopulateFileList)
+        if(RepopulateFileList && CurrentFolder != null)
         {
             if(Environment.RunningOn3110)
                 ChDir(CurrentFolder.path);
@@ -364,7 +364,7 @@ public partial class FilesWindow : MonoBehaviour
 
             if (item.isDirectory)
             {
-                itemsToDelete.Add(item.currentFolder.path + Path.DirectorySeparatorChar);
+                itemsToDelete.Add(item.currentFolder.path + ServerDirectorySeparator);
                 containsDirectory = true;
             }
             else

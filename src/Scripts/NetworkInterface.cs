@@ -527,6 +527,8 @@ public partial class NetworkInterface : NetworkBehaviour
 				string[] doubleData = JsonConvert.DeserializeObject<string[]>(request.Data as string);
 				string fromPath = doubleData[0];
 				string toPath = doubleData[1];
+				if (!FileRequest.InFilesFolders(fromPath) || !FileRequest.InFilesFolders(toPath))
+					return;
 				
 				// Send the appropriate type of copy or move
 				FileSystemMethod[request.Type].Invoke(fromPath, toPath);

@@ -183,6 +183,16 @@ static public class FileRequest
         return converted;
     }
 
+    /// <summary>
+    /// Whether a path from a client lies inside the folders of the files window: the documents or the USB storage.
+    /// </summary>
+    static public bool InFilesFolders(string path)
+    {
+        string fullPath = System.IO.Path.GetFullPath(Path.Clean(path));
+        return new string[] { Environment.DocumentsPath, Kiosk.MountPoint }
+            .Any(folder => fullPath.StartsWith(System.IO.Path.GetFullPath(folder) + Path.DirectorySeparatorChar));
+    }
+
     static public void DirectoryCopy(string from, string to)
     {
         // Listed before the destination is made: a folder pasted into itself is copied once

@@ -12,7 +12,17 @@ public class SocketClient : SocketCommon
         }
 
         this.ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        this.ServerSocket.Connect(ipAddress, port);
+        try
+        {
+            this.ServerSocket.Connect(ipAddress, port);
+        }
+        catch
+        {
+            // Unreachable: not started
+            this.ServerSocket.Close();
+            this.ServerSocket = null;
+            throw;
+        }
 
         Console.WriteLine("Connected to Server Socket: " + this.ServerSocket.RemoteEndPoint.ToString());
 

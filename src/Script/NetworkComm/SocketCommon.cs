@@ -10,6 +10,7 @@ public class SocketCommon
 
     public event Action<Socket, string> ReceivedMessage;
     protected static List<Socket> ClientSockets = null;
+    protected static readonly object ClientSocketsLock = new object();
 
     private static bool IsServer
     {
@@ -34,16 +35,20 @@ public class SocketCommon
             socket.Shutdown(SocketShutdown.Both);
         }
         socket.Disconnect(false);
+        socket.Close();
         socket = null;
 
-        if (IsServer)
+        lock (ClientSocketsLock)
         {
-            for (int i = SocketCommon.ClientSockets.Count - 1; i >= 0; i--)
+            if (IsServer)
             {
-                Socket temp = SocketCommon.ClientSockets[i];
-                if ((temp == null) || (temp.Connected == false))
+                for (int i = SocketCommon.ClientSockets.Count - 1; i >= 0; i--)
                 {
-                    SocketCommon.ClientSockets.Remove(temp);
+                    Socket temp = SocketCommon.ClientSockets[i];
+                    if ((temp == null) || (temp.Connected == false))
+                    {
+                        SocketCommon.ClientSockets.Remove(temp);
+                    }
                 }
             }
         }
@@ -64,7 +69,20 @@ public class SocketCommon
     {
         TransmissionProgress transmission = (TransmissionProgress) asyncResult.AsyncState;
         Socket remoteSocket = transmission.RemoteSocket;
-        int bytesReceived = remoteSocket.EndReceive(asyncResult);
+        int bytesReceived = 0;
+        try
+        {
+            bytesReceived = remoteSocket.EndReceive(asyncResult);
+        }
+        catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted)
+        {
+            // Reset by the peer: closed like a connection the peer closed
+        }
+        catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+        {
+            // Aborted: closed here, when the client or the server stopped
+            return;
+        }
 
         if (bytesReceived == 0)
         {
@@ -83,12 +101,13 @@ public class SocketCommon
                 byte[] aggregateReceiveBuffer = new byte[transmission.IncompletePacketBytes.Count + bytesReceived];
                 Buffer.BlockCopy(transmission.IncompletePacketBytes.ToArray(), 0, aggregateReceiveBuffer, 0, transmission.IncompletePacketBytes.Count);
                 Buffer.BlockCopy(transmission.ReceiveBuffer, 0, aggregateReceiveBuffer, transmission.IncompletePacketBytes.Count, bytesReceived);
-                currentData = Encoding.UTF8.GetString(aggregateReceiveBuffer, lastPacketStart, aggregateReceiveBuffer.Length - lastPacketStart).TrimEnd();
-                currentPacketSize = (currentData.IndexOf(EOL) + 1) - transmission.IncompletePacketBytes.Count;
+                currentData = Encoding.UTF8.GetString(aggregateReceiveBuffer, lastPacketStart, aggregateReceiveBuffer.Length - lastPacketStart);
+                currentPacketSize = Encoding.UTF8.GetByteCount(currentData.Substring(0, currentData.IndexOf(EOL) + 1)) - transmission.IncompletePacketBytes.Count;
                 completePacket = currentData.Contains(EOL.ToString());
 
                 // Bytes for a potentially complete packet.
-                byte[] packetBytes = Encoding.UTF8.GetBytes(currentData);
+                byte[] packetBytes = new byte[aggregateReceiveBuffer.Length - lastPacketStart];
+                Buffer.BlockCopy(aggregateReceiveBuffer, lastPacketStart, packetBytes, 0, packetBytes.Length);
 
                 if (completePacket)
                 {

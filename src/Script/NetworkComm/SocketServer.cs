@@ -39,7 +39,10 @@ public class SocketServer : SocketCommon
 
         this.ServerSocket.BeginAccept(new AsyncCallback(this.AcceptConnectionCallback), this.ServerSocket);
 
-        SocketCommon.ClientSockets.Add(remoteSocket);
+        lock (ClientSocketsLock)
+        {
+            SocketCommon.ClientSockets.Add(remoteSocket);
+        }
 
         this.ListenForData(remoteSocket);
     }
@@ -54,19 +57,26 @@ public class SocketServer : SocketCommon
 
         Console.WriteLine("Stopping Socket Server...");
         CloseSocket(ref this.ServerSocket);
-        SocketCommon.ClientSockets.Clear();
-        SocketCommon.ClientSockets = null;
+        lock (ClientSocketsLock)
+        {
+            SocketCommon.ClientSockets.ForEach(clientSocket => clientSocket.Close());
+            SocketCommon.ClientSockets.Clear();
+            SocketCommon.ClientSockets = null;
+        }
         Console.WriteLine("Socket Server Stopped.");
     }
 
     public void SendString(string address, string strData)
     {
-        foreach (Socket remoteSocket in SocketCommon.ClientSockets)
+        lock (ClientSocketsLock)
         {
-            if ((((IPEndPoint)remoteSocket.RemoteEndPoint).Address).ToString() == address)
+            foreach (Socket remoteSocket in SocketCommon.ClientSockets)
             {
-                SendString(remoteSocket, strData);
-                break;
+                if ((((IPEndPoint)remoteSocket.RemoteEndPoint).Address).ToString() == address)
+                {
+                    SendString(remoteSocket, strData);
+                    break;
+                }
             }
         }
     }
@@ -78,9 +88,12 @@ public class SocketServer : SocketCommon
 
     public void BroadcastBytes(byte[] data)
     {
-        for (int i = SocketCommon.ClientSockets.Count - 1; i >= 0; i--)
+        lock (ClientSocketsLock)
         {
-            this.SendBytesToSocket(SocketCommon.ClientSockets[i], data );
+            for (int i = SocketCommon.ClientSockets.Count - 1; i >= 0; i--)
+            {
+                this.SendBytesToSocket(SocketCommon.ClientSockets[i], data );
+            }
         }
     }
 }

@@ -10,7 +10,7 @@ using Debug = UnityEngine.Debug;
 /// </summary>
 public static class Kiosk {
 	// Where the USB drive, or a network share in its place, is mounted
-	private const string MountPoint = "/storage/usb3host";
+	public const string MountPoint = "/storage/usb3host";
 
 	public static void StartUnmount() {
 		Run("umount", MountPoint);

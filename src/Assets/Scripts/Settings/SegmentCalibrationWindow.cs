@@ -135,6 +135,7 @@ public class SegmentCalibrationWindow : MonoBehaviour {
 					TotalIterations = VarData[var].Length;
 			});
 		}
+		loopIteration = 0;
 		RefreshVariables();
 
 		string name = PropertiesPanel.instance.GetProperty(index, "name").items[0].ToString();
@@ -254,7 +255,8 @@ public class SegmentCalibrationWindow : MonoBehaviour {
 			double.TryParse(text, out parsedText);
 			if (LoopIteration >= VarData[variable].Length
 			    || VarData[variable][LoopIteration].ToString() == text
-			    || PreviousValues[variable] == text)
+			    || PreviousValues[variable] == text
+			    || (SegCalTestRunning && parsedText == 0))
 				return;
 			
 			if (SegCalTestRunning) {

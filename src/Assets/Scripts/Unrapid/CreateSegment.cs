@@ -199,7 +199,7 @@ public class CreateSegment
     int pair_number = GetNextLoopPair();
     segment.descriptors.setProperty("loop_placement", "start");
     segment.descriptors.setProperty("pair_guid", guid);
-    segment.descriptors.setProperty("pair_name", "FL" + pair_number.ToString());
+    segment.descriptors.setProperty("pair_name", "VL" + pair_number.ToString());
     segment.descriptors.setProperty("loop_pair", pair_number);
     SegmentProperties.AddVariableLoopProperties(segment);
     ChartContent.add_segments.Enqueue(new List<object> { segment, index });
@@ -207,7 +207,7 @@ public class CreateSegment
     Segment end_segment = new Segment();
     end_segment.descriptors.setProperty("loop_placement", "end");
     end_segment.descriptors.setProperty("pair_guid", guid);
-    end_segment.descriptors.setProperty("pair_name", "FL" + pair_number.ToString());
+    end_segment.descriptors.setProperty("pair_name", "VL" + pair_number.ToString());
     end_segment.descriptors.setProperty("loop_pair", pair_number);
     SegmentProperties.AddVariableLoopProperties(end_segment);
     ChartContent.add_segments.Enqueue(new List<object> { end_segment, index + 1 });

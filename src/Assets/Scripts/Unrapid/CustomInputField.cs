@@ -98,7 +98,7 @@ public class CustomInputField : EventTrigger
     OverriddenInputFieldTextRect.anchoredPosition = new Vector2(10.0f, OverriddenInputFieldTextRect.anchoredPosition.y);
     OverriddenInputField.onValueChanged.AddListener(FitTextTransformToText);
 
-    GameObject Carrot = Instantiate(new GameObject());
+    GameObject Carrot = new GameObject();
     Caret = Carrot.AddComponent<Text>();
     Caret.font = (Font)Resources.GetBuiltinResource(typeof(Font), "Arial.ttf");
     Caret.color = OverriddenInputField.textComponent.color;
@@ -142,7 +142,7 @@ public class CustomInputField : EventTrigger
       return;
     }
 
-    OverriddenInputField.onValueChanged.RemoveAllListeners();
+    OverriddenInputField.onValueChanged.RemoveListener(FitTextTransformToText);
 
     foreach (char c in Input.inputString)
     {
@@ -182,6 +182,7 @@ public class CustomInputField : EventTrigger
       }
       FitTextTransformToText();
     }
+    OverriddenInputField.onValueChanged.AddListener(FitTextTransformToText);
 
     //Arrow Key Input
     if (Input.GetKeyDown(KeyCode.LeftArrow))

@@ -232,6 +232,7 @@ partial class TestReportWindow : MonoBehaviour {
 		} catch (Exception e) {
 			success = false;
 			Debug.LogException(e);
+			if (sw != null) sw.Close();
 		}
 
 		return success;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SWG_Wave
 {
@@ -15,7 +16,7 @@ namespace SWG_Wave
             {
                 foreach (Property property in this)
                 {
-                    other.Add(property.DeepCopy());
+                    other.Add(property?.DeepCopy());
                 }
             }
             catch (Exception e)
@@ -85,7 +86,7 @@ namespace SWG_Wave
             {
                 try
                 {
-                    result = Convert.ToDouble(stringOrNumber);
+                    result = Convert.ToDouble(stringOrNumber, CultureInfo.InvariantCulture);
                 }
                 catch (Exception e)
                 {
@@ -177,7 +178,7 @@ namespace SWG_Wave
                 property.type = "string";
                 property.items.Add(value);
             }
-            else if (value is double || value is int || value is long)
+            else if (value is double || value is float || value is int || value is long)
             {
                 property.type = "double";
                 property.items.Add(value);
@@ -213,14 +214,14 @@ namespace SWG_Wave
             }
             else
             {
-                Console.WriteLine("Failed to figure out type of: " + value.ToString());
+                Console.WriteLine("Failed to figure out type of: " + value);
                 Console.WriteLine("Falling back to dictionary...");
                 switch (name)
                 {
                     case ("monitor"):
                         Console.WriteLine("Property:    Monitor Type:   bool");
                         property.type = "bool";
-                        property.items.Add(value);
+                        property.items.Add(Convert.ToBoolean(value));
                         break;
                     default:
                         Console.WriteLine("PROPERTY NOT FOUND IN DICTIONARY, TYPE WILL BE NULL!!!");
@@ -240,14 +241,17 @@ namespace SWG_Wave
                 property.items.Clear();
                 if (value is string)
                 {
+                    property.type = "string";
                     property.items.Add(value);
                 }
-                else if (value is double || value is int || value is long)
+                else if (value is double || value is float || value is int || value is long)
                 {
+                    property.type = "double";
                     property.items.Add(value);
                 }
                 else if (value is bool)
                 {
+                    property.type = "bool";
                     property.items.Add(value);
                 }
                 else if (value is List<string>)
@@ -298,6 +302,11 @@ namespace SWG_Wave
                     {
                         property.items.Add(d);
                     }
+                }
+                else
+                {
+                    property.type = "null";
+                    property.items.Add(value);
                 }
 
                 replaceProperty(property);

@@ -61,6 +61,7 @@ namespace SWG_Wave
 
             other.segments = segments.DeepCopy();
             other.descriptors = descriptors.DeepCopy();
+            other.reportingData = JsonConvert.DeserializeObject<ReportingData>(JsonConvert.SerializeObject(reportingData));
 
             return other;
         }
@@ -186,8 +187,8 @@ namespace SWG_Wave
         public string getWaveFilterbyGroup(string group)
         {
             string filter = string.Empty;
-            List<string> groups = getWaveFilterGroups();
-            List<string> filters = getWaveFilters();
+            List<string> groups = descriptors.getPropertyAsStringList("filter_groups");
+            List<string> filters = descriptors.getPropertyAsStringList("filters");
             int i = groups.IndexOf(group);
             if (i >= 0 && i < filters.Count)
             {
@@ -227,7 +228,7 @@ namespace SWG_Wave
                     // Combile and compress filters
                     for (int i = 0; i < grouplist.Count; i++)
                     {
-                        if (grouplist[i].Equals(group) && !filters.Contains(filterslist[i]))
+                        if (i < filterslist.Count && grouplist[i].Equals(group) && !filters.Contains(filterslist[i]))
                         {
                             filters.Add(filterslist[i]);
                         }

@@ -100,10 +100,10 @@ public class SegmentPill : MonoBehaviour {
 
 						var SL_loop_placement = segment.descriptors.getPropertyAsString("loop_placement");
 						if(SL_loop_placement == "start"){
-							this.icon.sprite = imgVariableLoopStart;
+							this.icon.sprite = imgFixedLoopStart;
 						}
 						else if (SL_loop_placement == "end"){
-							this.icon.sprite = imgVariableLoopEnd;
+							this.icon.sprite = imgFixedLoopEnd;
 						}
 						else{
 							this.icon.sprite = imgLoop;

@@ -60,8 +60,8 @@ public partial class SegmentPillContainer : MonoBehaviour {
 	}
 
 	public void MovePills(List<int> fromIndices, int toIndex){
-		foreach(int i in fromIndices){
-			transform.GetChild(i).SetSiblingIndex(toIndex);
+		foreach(Transform pill in fromIndices.Select(i => transform.GetChild(i)).ToList()){
+			pill.SetSiblingIndex(toIndex);
 		}
 		UpdatePills.Invoke();
 	}

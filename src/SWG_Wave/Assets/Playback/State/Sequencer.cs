@@ -291,6 +291,10 @@ public static class Sequencer
                 {
                     SineDescriptors.setProperty("shape", "ripple");
                 }
+                else
+                {
+                    SineDescriptors.setProperty("shape", "sine");
+                }
             }
         }
 
@@ -789,6 +793,7 @@ public static class Sequencer
                                     }
                                 }
 
+                                CurrentLoopID = string.Empty;
                                 if (Sequencer.loops.Count > 0)
                                 {
                                     CurrentLoopID = Sequencer.loops[0].ToString();
@@ -936,7 +941,8 @@ public static class Sequencer
                 HasBeenFull = true;
                 lock (this)
                 {
-                    Monitor.Wait(this);
+                    if (SerializedRequests.Count >= Capacity)
+                        Monitor.Wait(this);
                 }
             }
             SerializedRequests.LockingEnqueue(request);
@@ -1487,7 +1493,7 @@ public static class Sequencer
             if (props.getPropertyAsString("trigger_type").Equals("lan") && !Sequencer.Trigger.LAN.Regexes.ContainsKey(triggerSegmentID))
             {
                 string receivedString = props.getPropertyAsString("trigger_lan_string");
-                string receivedRegex = receivedString.Replace("*", ".*?");
+                string receivedRegex = Regex.Escape(receivedString).Replace("\\*", ".*?");
 
                 Sequencer.Trigger.LAN.Regexes.Add(triggerSegmentID, new Regex(receivedRegex));
             }

@@ -375,8 +375,10 @@ public class SettingsWindow : MonoBehaviour
         }
 
         int comport = Settings<NetworkSettings>.instance.LANPortNumber;
-        Int32.TryParse(txtLANComPort.text, out comport);
-        Settings<NetworkSettings>.instance.LANPortNumber = comport;
+        if (Int32.TryParse(txtLANComPort.text, out comport))
+        {
+            Settings<NetworkSettings>.instance.LANPortNumber = comport;
+        }
 
         if (txtLANEOLCharacter.text.Length > 0)
         {
@@ -537,7 +539,7 @@ public class SettingsWindow : MonoBehaviour
 
         DisplayCalibrationResults();
 
-        if (oldSystemOffset != Settings<CalSettings>.instance.SystemOffset)
+        if (oldSystemOffset != Settings<CalSettings>.instance.SystemOffset || oldSystemGain != Settings<CalSettings>.instance.SystemGain)
         {
             ApplySettings();    // sync system settings and reload test signal at new amplitude
         }

@@ -1,5 +1,7 @@
 // Issue 5: sequence editing from the start (new, add, select, edit, reorder, delete, open and save) and the rules it rests on.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -137,6 +139,12 @@ public class EditingTests
         Assert.Equal("Simple Loop,Simple Loop,Triangle,Sine", Names(Block(output, "call ChartContent ToWave", 2)));
         Assert.Equal("1. FL1,2. FL1,3. Triangle,4. Sine", Pills(output));
         Assert.Matches("↱(.|\n)*↲(.|\n)*straight_line(.|\n)*curve_line", Block(output, "show ChartContent"));
+
+        // the sine and the triangle, both selected, are dragged to the end
+        output = Run(Add + "0 0;" + Add + "2 1;" + Add + "3 2;" + Add + "4 3;" + Click(0) + "call Input SetKey LeftControl true;"
+            + "set ChartToggle[2].Toggle true;call ChartToggle[2] onClick;" + string.Format(Drag, 2, 1200) + "show SegmentPillContainer");
+        Assert.Equal("DC,Square,Sine,Triangle", Names(Block(output, "call ChartContent ToWave")));
+        Assert.Equal("1. DC,2. Square,3. Sine,4. Triangle", Pills(output));
     }
 
     [Fact]
@@ -225,6 +233,34 @@ public class EditingTests
         Assert.Equal(shown, SegmentProperties.GetValueAfterUOM(stored, uom, shape), 3);
         Assert.Equal(stored, SegmentProperties.GetValueAfterUOM(shown, uom, shape, true), 2);
         Assert.ThrowsAny<Exception>(() => SegmentProperties.GetValueAfterUOM(1, "furlong", shape));
+    }
+
+    [Fact]
+    public void APropertyTakesTheKindOfItsNewValueNumbersReadAlikeInEveryCultureAndFiltersKeepTheirGroups()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var properties = new PropertyList();
+            foreach (var (name, value) in new (string, object)[] { ("name", "Sine"), ("name", 2.5), ("speed", 1.5f), ("notes", "x"), ("notes", null),
+                ("monitor", new Newtonsoft.Json.Linq.JValue(true)), ("var_a_data", new[] { "1.5", "2" }) })
+                properties.setProperty(name, value);
+            Assert.Equal(2.5, properties.getPropertyAsDouble("name"));
+            Assert.Equal(1.5, properties.getPropertyAsDouble("speed"));
+            Assert.Equal("", properties.getPropertyAsString("notes"));
+            Assert.True(properties.getPropertyAsBool("monitor"));
+            Assert.Equal(new[] { 1.5, 2 }, properties.getPropertyAsDoubleArray("var_a_data"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        var wave = new Wave();
+        wave.descriptors.setProperty("filter_groups", new List<string> { "A", "A", "B" });
+        wave.descriptors.setProperty("filters", new List<string> { "x", "y", "z" });
+        Assert.Equal("z", wave.getWaveFilterbyGroup("B"));
     }
 
     [Fact]

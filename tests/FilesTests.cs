@@ -74,11 +74,16 @@ public class FilesTests : IDisposable
     [Fact]
     public void CopyOrCutThenPasteInAnotherFolder()
     {
+        // copies and moves to or from outside the documents are refused
+        string outside = System.IO.Path.Combine(data, "outside.swg");
+        File.WriteAllText(outside, "x");
         Run("set FileListItem[0].Toggle true\ncall FilesWindow OnCopyClick\n" + DoubleClick(1) + "\ncall FilesWindow OnPasteClick\ncall FilesWindow OnGoBackClick\n"
-            + "set FileListItem[4].Toggle true\ncall FilesWindow OnCutClick\n" + DoubleClick(1) + "\ncall FilesWindow OnPasteClick", "A/In/x.swg", "B/", "c.swg");
+            + "set FileListItem[4].Toggle true\ncall FilesWindow OnCutClick\n" + DoubleClick(1) + "\ncall FilesWindow OnPasteClick\n"
+            + $"call FileRequest FileCopyFile \"{outside}\" \"{At("B/o.swg")}\"\ncall FileRequest FileMoveFile \"{At("B/c.swg")}\" \"{data}/c.swg\"", "A/In/x.swg", "B/", "c.swg");
 
         Assert.True(File.Exists(At("B/A/In/x.swg")) && File.Exists(At("A/In/x.swg")));
         Assert.True(File.Exists(At("B/c.swg")) && !File.Exists(At("c.swg")));
+        Assert.False(File.Exists(At("B/o.swg")) || File.Exists(System.IO.Path.Combine(data, "c.swg")));
     }
 
     [Fact]

@@ -45,7 +45,7 @@ public class RemoteControlTests
             // a LAN trigger waiting for "GO*", then a sine
             player.Send("call SequenceRequest SequenceAddSegment 6 0", "call SequenceRequest SequenceAddSegment 0 1",
                 "set SegmentPill[0].Toggle true", "call SegmentPill[0] onClick",
-                "set trigger_type.PropDropdown lan", "set trigger_lan_string.InputField GO*", "show SegmentPillContainer");
+                "set trigger_type.PropDropdown lan", "set trigger_lan_string.InputField GO (1)*", "show SegmentPillContainer");
             Assert.True(player.WaitFor("2. Sine"));
             Assert.Equal("ACK|Complete:|", PlayerProcess.Ask(lan, "Start|", "|Complete:|"));
             Assert.True(player.WaitFor("State Changed: PLAYING"));
@@ -58,7 +58,7 @@ public class RemoteControlTests
             Assert.Equal("ACK|", PlayerProcess.Ask(lan, "Hello|", "ACK|"));
             Assert.True(player.WaitFor("Could not match 'Hello'"));
             Assert.DoesNotContain("PLAYING: Triggering", player.Output);
-            Assert.Equal("ACK|", PlayerProcess.Ask(lan, "GO now|", "ACK|"));
+            Assert.Equal("ACK|", PlayerProcess.Ask(lan, "GO (1) now|", "ACK|"));
             Assert.True(player.WaitFor("PLAYING: Triggering"));
         });
     }
@@ -130,18 +130,58 @@ public class RemoteControlTests
         server.StartServer(port);
         using (var client = new TcpClient("127.0.0.1", port))
         {
-            // one message split across two reads, then the rest of one and the start of the next, then two in one read
-            foreach (var chunk in new[] { "GetRun", "State|Sta", "rt|", "Pause|Stop|" })
+            // one message split across two reads, then the rest of one and the start of the next, then two in one read,
+            // then UTF-8 with a character split across two reads, another client resetting its connection in between
+            var chunks = new[] { "GetRun", "State|Sta", "rt|", "Pause|Stop|", "Grüße|Gr" }.Select(Encoding.UTF8.GetBytes)
+                .Concat(new[] { new byte[] { 0xC3 }, new byte[] { 0xBC, (byte)'n', (byte)'|' } });
+            foreach (var chunk in chunks)
             {
-                Write(client.GetStream(), chunk);
+                client.GetStream().Write(chunk);
                 Thread.Sleep(200);
+                using (var reset = new TcpClient("127.0.0.1", port))
+                    reset.LingerState = new LingerOption(true, 0);
             }
-            foreach (var expected in new[] { "GetRunState", "Start", "Pause", "Stop" })
+            foreach (var expected in new[] { "GetRunState", "Start", "Pause", "Stop", "Grüße", "Grün" })
             {
                 Assert.True(received.TryTake(out var message, 5000));
                 Assert.Equal(expected, message);
             }
+
+            // stopping closes the connections; the server starts again on its port
             server.StopServer();
+            client.GetStream().ReadTimeout = 5000;
+            int read = -1;
+            var error = Record.Exception(() => read = client.GetStream().Read(new byte[1]));
+            Assert.True(read == 0 || (error?.InnerException as SocketException)?.SocketErrorCode == SocketError.ConnectionReset, error?.ToString());
+            server.StartServer(port);
+            using (var again = new TcpClient("127.0.0.1", port))
+            {
+                Write(again.GetStream(), "Again|");
+                Assert.True(received.TryTake(out var message, 5000));
+                Assert.Equal("Again", message);
+            }
+            server.StopServer();
+        }
+    }
+
+    [Fact]
+    public void SocketClientThatCouldNotConnectStartsAgain()
+    {
+        int port = PlayerProcess.FreePort();
+        var client = new SocketClient();
+        Assert.Throws<SocketException>(() => client.StartClient("127.0.0.1", port));
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        try
+        {
+            client.StartClient("127.0.0.1", port);
+            Thread.Sleep(200);
+            Assert.True(listener.Pending());
+            client.StopClient();
+        }
+        finally
+        {
+            listener.Stop();
         }
     }
 }

@@ -97,7 +97,7 @@ public class SettingsTests : IDisposable
         int port = PlayerProcess.FreePort();
         var o = Run("set SettingsWindow.txtHostname x\ncall SettingsWindow SaveSettings\nshow lblSerialNumber\n"
             + "set SettingsWindow.txtHostname lab-swg\nset SettingsWindow.txtLANComPort " + port + "\nset SettingsWindow.txtLANEOLCharacter ;\n"
-            + "call SettingsWindow SaveSettings\nshow lblSerialNumber\n"
+            + "call SettingsWindow SaveSettings\nshow lblSerialNumber\nset SettingsWindow.txtLANComPort abc\ncall SettingsWindow SaveSettings\n"
             + "call NBNSQueryResponder Answer " + string.Join(",", PlayerProcess.NetBiosQuery("LAB-SWG")) + "\ncall NBNSQueryResponder Answer " + string.Join(",", PlayerProcess.NetBiosQuery("OTHER")), true);
         Assert.Contains("lblSerialNumber \"\"", o);
         Assert.Contains("lblSerialNumber \"lab-swg\"", o);
@@ -138,7 +138,10 @@ public class SettingsTests : IDisposable
     [Fact]
     public void CalibrationTestPlaysTheSineAtTheCalSettingsAndStopsOnTheNextClick()
     {
-        var o = Run("set SettingsWindow.txtTestAmplitude 2\nset SettingsWindow.txtTestFrequency 500\nset SettingsWindow.txtMeasuredOutputVoltage 2.5\n"
+        // a ripple above the sine's frequencies first
+        var o = Run("set SettingsWindow.txtTestFrequency 20000\ncall SettingsWindow OnSystemCalibrationChanged\n"
+            + "call SettingsWindow OnCalibrationTestClick\ncall SettingsWindow OnCalibrationTestClick\n"
+            + "set SettingsWindow.txtTestAmplitude 2\nset SettingsWindow.txtTestFrequency 500\nset SettingsWindow.txtMeasuredOutputVoltage 2.5\n"
             + "set SettingsWindow.txtMeasuredDCOffset 0.5\ncall SettingsWindow OnSystemCalibrationChanged\n"
             + "call SettingsWindow OnCalibrationTestClick\nshow btnRunCalibrationTest\ncall SettingsWindow OnCalibrationTestClick\nshow btnRunCalibrationTest", true);
         var play = o.Substring(o.IndexOf("> call SettingsWindow OnCalibrationTestClick"));
@@ -174,11 +177,13 @@ public class SettingsTests : IDisposable
     [Fact]
     public void SegmentCalibrationInAScriptedLoopShowsEachIterationAndCalibratesItsVariables()
     {
-        var o = Run(ScriptedLoop + "call PropertiesHeader btnCalibrateSegment\nshow Grid\nset SegmentCalibrationWindow.txtWaveGain 2\n"
-            + "call SegmentCalibrationWindow OnTxtWaveGainChanged\ncall SegmentCalibrationWindow OnNextLoopClick\n"
+        // a measured 0 is refused; the triangle after the loop opens at its first iteration, its gain editable
+        var o = Run(ScriptedLoop + "call SequenceRequest SequenceAddSegment 3 3\ncall PropertiesHeader btnCalibrateSegment\nshow Grid\n"
+            + "set SegmentCalibrationWindow.txtWaveGain 2\ncall SegmentCalibrationWindow OnTxtWaveGainChanged\ncall SegmentCalibrationWindow OnNextLoopClick\n"
             + "call SegmentCalibrationWindow OnRunCalibrationTestClick\nset SegmentCalibrationWindow.VariableInputFields[0] 4\n"
-            + "call SegmentCalibrationWindow OnVarEndEdit\ncall SegmentCalibrationWindow OnLoopIterationEndEdit 3\nshow Grid\n"
-            + "call SegmentCalibrationWindow OnPreviousLoopClick\nshow rowVar0\ncall SegmentCalibrationWindow Close\nset SegmentPill[2].Toggle false\n"
+            + "call SegmentCalibrationWindow OnVarEndEdit\nset SegmentCalibrationWindow.VariableInputFields[0] 0\ncall SegmentCalibrationWindow OnVarEndEdit\n"
+            + "call SegmentCalibrationWindow OnLoopIterationEndEdit 3\nshow Grid\ncall SegmentCalibrationWindow OnPreviousLoopClick\nshow rowVar0\n"
+            + "call SegmentCalibrationWindow OnNextClick\nshow txtWaveGain\ncall SegmentCalibrationWindow Close\nset SegmentPill[2].Toggle false\n"
             + string.Format(Select, 0) + "show var_a_data", true);
         var grids = o.Split("> show Grid").Skip(1).ToArray();
         Assert.Contains("txtLoopIteration [input \"1\"]", grids[0]);
@@ -190,6 +195,7 @@ public class SettingsTests : IDisposable
         Assert.Contains("txtWaveGain [input \"2\", disabled]", grids[1]);
         Assert.Contains("VariableInputFields[0] [input \"10\"]\n  Goals[0] \"20\"", o);
         Assert.Contains("InputField [input \"1, 10, 3\"]", o.Substring(o.LastIndexOf("> show var_a_data")));
+        Assert.Contains("txtWaveGain [input \"1\"]", o.Substring(o.LastIndexOf("> show txtWaveGain")));
     }
 
     [Fact]

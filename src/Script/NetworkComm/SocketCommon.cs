@@ -35,8 +35,9 @@ public class SocketCommon
             socket.Shutdown(SocketShutdown.Both);
         }
         socket.Disconnect(false);
-        socket.Close();
+        Socket closed = socket;
         socket = null;
+        closed.Close();     // after the reference is cleared: a pending accept then sees the server inactive
 
         lock (ClientSocketsLock)
         {

@@ -35,9 +35,7 @@ public class SocketCommon
             socket.Shutdown(SocketShutdown.Both);
         }
         socket.Disconnect(false);
-        Socket closed = socket;
         socket = null;
-        closed.Close();     // after the reference is cleared: a pending accept then sees the server inactive
 
         lock (ClientSocketsLock)
         {
@@ -75,14 +73,9 @@ public class SocketCommon
         {
             bytesReceived = remoteSocket.EndReceive(asyncResult);
         }
-        catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted)
+        catch (SocketException)
         {
-            // Reset by the peer: closed like a connection the peer closed
-        }
-        catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-        {
-            // Aborted: closed here, when the client or the server stopped
-            return;
+            // Reset or aborted by the peer: closed like a connection the peer closed
         }
 
         if (bytesReceived == 0)

@@ -27,20 +27,22 @@ public class SocketServer : SocketCommon
 
     private void AcceptConnectionCallback(IAsyncResult asyncResult)
     {
-        if (!this.Active)
-        {
-            return;
-        }
-
-        Console.WriteLine("Accepting Connection");
-
-        Socket listener = (Socket)asyncResult.AsyncState;
-        Socket remoteSocket = listener.EndAccept(asyncResult);
-
-        this.ServerSocket.BeginAccept(new AsyncCallback(this.AcceptConnectionCallback), this.ServerSocket);
-
+        Socket remoteSocket;
         lock (ClientSocketsLock)
         {
+            // Stopped, or started again with another socket, since this accept began
+            if (!this.Active || asyncResult.AsyncState != this.ServerSocket)
+            {
+                return;
+            }
+
+            Console.WriteLine("Accepting Connection");
+
+            Socket listener = (Socket)asyncResult.AsyncState;
+            remoteSocket = listener.EndAccept(asyncResult);
+
+            this.ServerSocket.BeginAccept(new AsyncCallback(this.AcceptConnectionCallback), this.ServerSocket);
+
             SocketCommon.ClientSockets.Add(remoteSocket);
         }
 
@@ -56,10 +58,23 @@ public class SocketServer : SocketCommon
         }
 
         Console.WriteLine("Stopping Socket Server...");
-        CloseSocket(ref this.ServerSocket);
         lock (ClientSocketsLock)
         {
-            SocketCommon.ClientSockets.ForEach(clientSocket => clientSocket.Close());
+            Socket listener = this.ServerSocket;
+            CloseSocket(ref this.ServerSocket);
+            listener.Close();
+            // Each connection ends; its pending receive then closes it
+            SocketCommon.ClientSockets.ForEach(clientSocket =>
+            {
+                try
+                {
+                    clientSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                    // Already reset by the peer
+                }
+            });
             SocketCommon.ClientSockets.Clear();
             SocketCommon.ClientSockets = null;
         }

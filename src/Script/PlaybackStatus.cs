@@ -105,16 +105,16 @@ public class PlaybackStatus : MonoBehaviour
                 }
 
             }
-            int offset = 0;
+            int totalSegments = 0;
             if (!NetworkInterface.isHost && ChartContent.sync_segments.Count > 0)
             {
                 foreach (List<SWG_Wave.Segment> segments in ChartContent.sync_segments)
                 {
-                    offset += segments.Count;
+                    totalSegments += segments.Count;
                 }
             }
-            offset += ChartContent.instance.TotalSegments;
-            this.DisplayedStatus = (playingSegmentIndex + 1) + " of " + offset;
+            totalSegments += ChartContent.instance.TotalSegments;
+            this.DisplayedStatus = (playingSegmentIndex + 1) + " of " + totalSegments;
 
             if (Settings<UserSettings>.instance.ShowLoopMonitorWhilePlaying)
                 LoopMonitorWindow.Instance.Show();

@@ -206,7 +206,7 @@ public class ChartToggle : MonoBehaviour
 	// Instead of highlighting this pill, find all toggles on same layer as this pill and add/remove to selected indices
 	void SelectionHandler()
 		{
-		Toggle[] Stoggle = transform.parent.GetComponentsInChildren<Toggle>();
+		Toggle[] toggles = transform.parent.GetComponentsInChildren<Toggle>();
 		Toggle thisToggle = GetComponent<Toggle>();
 		
 		// Find indices of selected segments
@@ -214,9 +214,9 @@ public class ChartToggle : MonoBehaviour
 
 		if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) // Multi-select behaviour
 			{
-			for (int i = 0; i < Stoggle.Length; i++)
+			for (int i = 0; i < toggles.Length; i++)
 				{
-				if (Stoggle[i].isOn) seglist.Add(i);
+				if (toggles[i].isOn) seglist.Add(i);
 				}
 			}
 		else if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) // Always select behaviour
@@ -225,7 +225,7 @@ public class ChartToggle : MonoBehaviour
 			{
 			// Turn off other pills
 			int index = 0;
-			foreach (Toggle t in Stoggle)
+			foreach (Toggle t in toggles)
 				{
 				if (t != thisToggle) t.isOn = false;
 				else if (t.isOn) seglist.Add(index);

@@ -181,24 +181,24 @@ public static class LinePoints
 		// Declare and init data storage
 		List<Vector2> points = new List<Vector2>(); // Converted points from triangle array
 		List<Vector2> triangle = new List<Vector2>();// rectilinear representation of triangle
-		List<Vector2> halfperiod = new List<Vector2>(); // End of previous period, start of new period
+		List<Vector2> period = new List<Vector2>(); // End of previous period, start of new period
 		
 		// Initialize phase angle
 		float phase = (float)segment.descriptors.getPropertyAsDouble("phase_angle");
 
 		/* Generate one period of the triangle wave */
-		halfperiod.Add(new Vector2((phase + 0.25f) % 1, 1));
-		halfperiod.Add(new Vector2((phase + 0.75f) % 1, -1)); 
-		halfperiod = WrapPeriod(halfperiod);
+		period.Add(new Vector2((phase + 0.25f) % 1, 1));
+		period.Add(new Vector2((phase + 0.75f) % 1, -1)); 
+		period = WrapPeriod(period);
 		
 		// Start the line first at 0, since even though the period may repeat only as 0.25 <= x - phase_angle < 1.25,
 		// it is more intuitive to have a graph that forwards a graphed sequence to a period when we bring the sequence
 		// property in a clear line from there.
 		triangle.Add(new Vector2(0, 0));
 		for(int i = 0; i < 8; i++)
-			for(int j = 0; j < halfperiod.Count; j++)
+			for(int j = 0; j < period.Count; j++)
 				{
-				Vector2 newVector2 = new Vector2((halfperiod[j].x + i) / 8, halfperiod[j].y);
+				Vector2 newVector2 = new Vector2((period[j].x + i) / 8, period[j].y);
 				triangle.Add(newVector2);
 				}
 		triangle.Add(new Vector2(1, 0));
@@ -225,29 +225,29 @@ public static class LinePoints
 		{
 		List<Vector2> points = new List<Vector2>(); // (Vector2) points
         List<Vector2> square = new List<Vector2>(); // Rectilinear representation of square
-		List<Vector2> halfperiod = new List<Vector2>(); // End of previous period, start of new period
+		List<Vector2> period = new List<Vector2>(); // End of previous period, start of new period
 
 		// Initialize phase angle
 		float phase = (float)segment.descriptors.getPropertyAsDouble("phase_angle");
 
 		// Default pulse
-		halfperiod.Add(new Vector2((phase + 0.00f), 1)); // high
-		halfperiod.Add(new Vector2((phase + 0.50f), 1)); // high
-		halfperiod.Add(new Vector2((phase + 0.50f), -1)); // low
-        halfperiod.Add(new Vector2((phase + 1.00f), -1)); // low
-		halfperiod = WrapPeriod(halfperiod);
+		period.Add(new Vector2((phase + 0.00f), 1)); // high
+		period.Add(new Vector2((phase + 0.50f), 1)); // high
+		period.Add(new Vector2((phase + 0.50f), -1)); // low
+        period.Add(new Vector2((phase + 1.00f), -1)); // low
+		period = WrapPeriod(period);
 
 		// Start the line first at 0, since even though the period may repeat only as 0.25 <= x - phase_angle < 1.25,
         // it is more intuitive to have a graph that forwards a graphed sequence to a period when we bring the sequence
         // property in a clear line from there.
         square.Add(new Vector2(0, 0));
         for (int i = 0; i < 8; i++)
-            for (int j = 0; j < halfperiod.Count; j++)
+            for (int j = 0; j < period.Count; j++)
                 {
-                Vector2 newVector2 = new Vector2((halfperiod[j].x + i) / 8, halfperiod[j].y);
+                Vector2 newVector2 = new Vector2((period[j].x + i) / 8, period[j].y);
                 square.Add(newVector2);
                 }
-		square.Add(new Vector2(1, halfperiod[halfperiod.Count - 1].y));
+		square.Add(new Vector2(1, period[period.Count - 1].y));
 
 		// Perform prescribed alterations to the square
 		square = Interpolate(square, segment);
@@ -271,20 +271,20 @@ public static class LinePoints
 		// Declare and init data storage
 		List<Vector2> newPoints = new List<Vector2>(); // Converted points from sine array
 		List<Vector2> sawtooth = new List<Vector2>(); // rectilinear representation of sine
-    	List<Vector2> halfperiod = new List<Vector2>(); // End of previous period, start of new period
+    	List<Vector2> period = new List<Vector2>(); // End of previous period, start of new period
 
 		// Initialize phase angle
 		float phase = (float)segment.descriptors.getPropertyAsDouble("phase_angle");
 
-		halfperiod.Add(new Vector2((phase + 0.50f) % 1, 1)); // high
-		halfperiod.Add(new Vector2((phase + 0.50f) % 1, -1)); // high
-        halfperiod = WrapPeriod(halfperiod);
+		period.Add(new Vector2((phase + 0.50f) % 1, 1)); // high
+		period.Add(new Vector2((phase + 0.50f) % 1, -1)); // high
+        period = WrapPeriod(period);
 
 		sawtooth.Add(new Vector2(0, 0));
 		for(int i = 0; i < 8; i++)
-			for(int j = 0; j < halfperiod.Count; j++)
+			for(int j = 0; j < period.Count; j++)
 				{
-				Vector2 newVector2 = new Vector2((halfperiod[j].x + i) / 8, halfperiod[j].y);
+				Vector2 newVector2 = new Vector2((period[j].x + i) / 8, period[j].y);
 				sawtooth.Add(newVector2);
 				}
 		sawtooth.Add(new Vector2(1, 0));

@@ -289,8 +289,8 @@ public partial class NetworkInterface : NetworkBehaviour
 	private void LoadedFileHook(string filename)
 	{
 		// Remove all but the filename from the filepath
-		String[] jarts = filename.Split(new[] { HostInstance.ServerDirectorySeparator });
-		FilesWindow.LoadedFileName = jarts[jarts.Length - 1].Replace(".swg", String.Empty);
+		String[] parts = filename.Split(new[] { HostInstance.ServerDirectorySeparator });
+		FilesWindow.LoadedFileName = parts[parts.Length - 1].Replace(".swg", String.Empty);
 
 		// Toggle the loaded filename text box for client and host
 		if (ClientInstance == null || filename.Equals(String.Empty))

@@ -98,13 +98,13 @@ public class CustomInputField : EventTrigger
     OverriddenInputFieldTextRect.anchoredPosition = new Vector2(10.0f, OverriddenInputFieldTextRect.anchoredPosition.y);
     OverriddenInputField.onValueChanged.AddListener(FitTextTransformToText);
 
-    GameObject Carrot = new GameObject();
-    Caret = Carrot.AddComponent<Text>();
+    GameObject caretObject = new GameObject();
+    Caret = caretObject.AddComponent<Text>();
     Caret.font = (Font)Resources.GetBuiltinResource(typeof(Font), "Arial.ttf");
     Caret.color = OverriddenInputField.textComponent.color;
     Caret.text = CaretCharacter.ToString();
     Caret.alignment = TextAnchor.MiddleCenter;
-    CaretRect = Carrot.GetComponent<RectTransform>();
+    CaretRect = caretObject.GetComponent<RectTransform>();
     CaretRect.SetParent(OverriddenInputField.textComponent.transform);
     AnchorPreset.LEFT_MIDDLE.Apply(CaretRect);
     EnableCaret(false);

@@ -1419,7 +1419,7 @@ namespace SWG_Wave {
         /// <summary>
         /// Max phase value.
         /// </summary>
-        private const ulong PhaseDioid = ((ulong)1 << 32);
+        private const ulong PhaseSteps = ((ulong)1 << 32);
 
         /// <summary>
         /// Minimum frequency value.
@@ -1429,7 +1429,7 @@ namespace SWG_Wave {
         /// <summary>
         /// Smallest frequency step value.
         /// </summary>
-        private const float FrequencyEpsilon = (float)SampleRate / PhaseDioid;
+        private const float FrequencyEpsilon = (float)SampleRate / PhaseSteps;
 
         /// <summary>
         /// Maximum frequency value.
@@ -1464,7 +1464,7 @@ namespace SWG_Wave {
         /// <summary>
         /// Smallest ripple frequency step value.
         /// </summary>
-        private const float RippleFrequencyEpsilon = RippleSampleRate / PhaseDioid;
+        private const float RippleFrequencyEpsilon = RippleSampleRate / PhaseSteps;
 
         /// <summary>
         /// Maximum ripple frequency value.

@@ -212,9 +212,9 @@ public static class Sequencer
         var response = new FirmwareResponse(rx);
         try
         {
-            var split_insults = response.VALUE.ToString().Split(' ');
-            if (split_insults.Length > 0)
-                FirmwareVersion = split_insults[split_insults.Length - 1];
+            var split_results = response.VALUE.ToString().Split(' ');
+            if (split_results.Length > 0)
+                FirmwareVersion = split_results[split_results.Length - 1];
         }
         catch (Exception e)
         {
@@ -1597,7 +1597,7 @@ public static class Sequencer
             return segments;
         }
 
-        protected override void AddWave(SWG_Wave.Segment segment, string x, string y, string z)
+        protected override void AddWave(SWG_Wave.Segment segment, string segmentID, string loopID, string preserializedExtras)
         {
             double duration = segment.descriptors.getPropertyAsDouble("duration");
             if (duration != 4294967295.999)

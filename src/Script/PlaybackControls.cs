@@ -87,32 +87,31 @@ public class PlaybackControls : MonoBehaviour, IPointerEnterHandler, IPointerExi
 
     public void UpdateOutputEnabledButton(bool outputEnabled)
     {
-        Button button = this.btnOutputEnabled;
-        ColorBlock colors = button.colors;
+        ColorBlock colors = this.btnOutputEnabled.colors;
         Text[] targets = this.btnOutputEnabled.GetComponentsInChildren<Text>();
 
         if (outputEnabled)
         {
-            colors.normalColor = new Color32((byte) 217, (byte) 83, (byte) 79, (byte) 255);
-            colors.highlightedColor = new Color32((byte) 201, (byte) 48, (byte) 44, (byte) 255);
-            colors.pressedColor = new Color32((byte) 217, (byte) 83, (byte) 79, (byte) 255);
-            colors.disabledColor = new Color32((byte) 230, (byte) 143, (byte) 141, (byte) 255);
+            colors.normalColor = new Color32(217, 83, 79, 255);
+            colors.highlightedColor = new Color32(201, 48, 44, 255);
+            colors.pressedColor = new Color32(217, 83, 79, 255);
+            colors.disabledColor = new Color32(230, 143, 141, 255);
 
             targets[0].text = "Disable Output";
             targets[1].text = "\uE533";
         }
         else
         {
-            colors.normalColor = new Color32((byte) 83, (byte) 217, (byte) 79, (byte) 255);
-            colors.highlightedColor = new Color32((byte) 48, (byte) 201, (byte) 44, (byte) 255);
-            colors.pressedColor = new Color32((byte) 83, (byte) 217, (byte) 79, (byte) 255);
-            colors.disabledColor = new Color32((byte) 143, (byte) 230, (byte) 141, (byte) 255);
+            colors.normalColor = new Color32(83, 217, 79, 255);
+            colors.highlightedColor = new Color32(48, 201, 44, 255);
+            colors.pressedColor = new Color32(83, 217, 79, 255);
+            colors.disabledColor = new Color32(143, 230, 141, 255);
 
             targets[0].text = "Enable Output";
             targets[1].text = "\uE197";
         }
 
-        button.colors = colors;
+        this.btnOutputEnabled.colors = colors;
     }
 
     public void OnPointerEnter(PointerEventData eventData)

@@ -145,8 +145,8 @@ public static class LinePoints
 		for (int i = 0; i < SAMPLE_COUNT; i++)
 			{
 			// This equation normalizes the interval to X, which is then sinusoided.
-			float X = 2f * Mathf.PI * ((float)i / (float)(SAMPLE_COUNT - 1)) + phase * 2f * Mathf.PI;
-			periods.Add(new Vector2((float)i / (float)(SAMPLE_COUNT - 1), (float)Math.Sin(X)));
+			float X = 2f * Mathf.PI * ((float)i / (SAMPLE_COUNT - 1)) + phase * 2f * Mathf.PI;
+			periods.Add(new Vector2((float)i / (SAMPLE_COUNT - 1), (float)Math.Sin(X)));
 			}
 		
 		// Add first period, which will always be the same.
@@ -198,8 +198,7 @@ public static class LinePoints
 		for(int i = 0; i < 8; i++)
 			for(int j = 0; j < period.Count; j++)
 				{
-				Vector2 newVector2 = new Vector2((period[j].x + i) / 8, period[j].y);
-				triangle.Add(newVector2);
+				triangle.Add(new Vector2((period[j].x + i) / 8, period[j].y));
 				}
 		triangle.Add(new Vector2(1, 0));
 
@@ -244,8 +243,7 @@ public static class LinePoints
         for (int i = 0; i < 8; i++)
             for (int j = 0; j < period.Count; j++)
                 {
-                Vector2 newVector2 = new Vector2((period[j].x + i) / 8, period[j].y);
-                square.Add(newVector2);
+                square.Add(new Vector2((period[j].x + i) / 8, period[j].y));
                 }
 		square.Add(new Vector2(1, period[period.Count - 1].y));
 
@@ -284,8 +282,7 @@ public static class LinePoints
 		for(int i = 0; i < 8; i++)
 			for(int j = 0; j < period.Count; j++)
 				{
-				Vector2 newVector2 = new Vector2((period[j].x + i) / 8, period[j].y);
-				sawtooth.Add(newVector2);
+				sawtooth.Add(new Vector2((period[j].x + i) / 8, period[j].y));
 				}
 		sawtooth.Add(new Vector2(1, 0));
 
@@ -444,7 +441,6 @@ public static class LinePoints
 		double projection = (((x2 - v2) / (x1 - v1)) * value) + v2;
 
 		// Return the inverted value, since that's what we need
-		double newvalue = value * (1/projection);
-		return newvalue;
+		return value * (1/projection);
 		}
 	}

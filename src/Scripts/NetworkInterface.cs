@@ -152,8 +152,7 @@ public partial class NetworkInterface : NetworkBehaviour
 		if (clientStarted && isLocalPlayer)
 		{
 			ClientInstance = this;
-			Guid uniqueID = Guid.NewGuid();
-			clientID = uniqueID.ToString();
+			clientID = Guid.NewGuid().ToString();
 
 			// Make a request for version info every time a client is connected to the server
 			SystemRequest.SystemGetServerInfo();

@@ -237,8 +237,7 @@ public class CreateSegment
   private static int GetNextLoopPair()
   {
     List<int> pair_numbers = new List<int>();
-    Wave waveFormat = ChartContent.instance.ToWave();
-    foreach (Segment seg in waveFormat.segments)
+    foreach (Segment seg in ChartContent.instance.ToWave().segments)
     {
       if (seg.descriptors.getPropertyAsString("name").Equals("Simple Loop") || seg.descriptors.getPropertyAsString("name").Equals("Complex Loop"))
       {

@@ -1429,7 +1429,7 @@ namespace SWG_Wave {
         /// <summary>
         /// Smallest frequency step value.
         /// </summary>
-        private const float FrequencyEpsilon = (float)SampleRate / PhaseSteps;
+        private const float FrequencyEpsilon = SampleRate / PhaseSteps;
 
         /// <summary>
         /// Maximum frequency value.

@@ -175,6 +175,5 @@ public class SocketCommon
 
     private static void SendCallback(IAsyncResult asyncResult)
     {
-        TransmissionProgress transmission = (TransmissionProgress) asyncResult.AsyncState;
     }
 }

@@ -27,8 +27,7 @@ namespace SWG_Wave
             {
                 foreach (var item in items)
                 {
-                    var newItem = item;
-                    objects.Add(newItem);
+                    objects.Add(item);
                 }
 
                 other.items = objects;

@@ -159,8 +159,7 @@ namespace SWG_Wave
 
         public bool removeSegment(Segment segment)
         {
-            bool result = false;
-            result = Remove(segment);
+            bool result = Remove(segment);
             foreach (Segment _segment in this)
             {
                 _segment.subSegments.removeSegment(segment);
@@ -251,14 +250,10 @@ namespace SWG_Wave
 
         public double getEstimatedPoint(double channel, double frequency)
         {
-            double value = 0.0;
-
             SegmentList segments = getChannelSegments(channel);
             Segment segment = segments.segmentByFrequency(frequency);
 
-            value = segment.getEstimatedPoint(frequency);
-
-            return value;
+            return segment.getEstimatedPoint(frequency);
         }
 
         public Segment segmentByFrequency(double frequency)

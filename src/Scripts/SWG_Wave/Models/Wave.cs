@@ -49,8 +49,7 @@ namespace SWG_Wave
 
         public Wave ShallowCopy()
         {
-            Wave other = (Wave)this.MemberwiseClone();
-            return other;
+            return (Wave)this.MemberwiseClone();
         }
 
         public Wave DeepCopy()
@@ -70,9 +69,7 @@ namespace SWG_Wave
         {
             string serializedWave = Wave.serializeWave(this);
 
-            Wave deserializedWave = deserializeWave(serializedWave);
-
-            return deserializedWave;
+            return deserializeWave(serializedWave);
         }
 
         public static string serializeWave(Wave wave)
@@ -176,7 +173,7 @@ namespace SWG_Wave
             {
                 foreach (string s in prop.items)
                 {
-                    filters.Add((string)s);
+                    filters.Add(s);
                 }
             }
 
@@ -251,7 +248,7 @@ namespace SWG_Wave
             {
                 foreach (string s in prop.items)
                 {
-                    groups.Add((string)s);
+                    groups.Add(s);
                 }
             }
 

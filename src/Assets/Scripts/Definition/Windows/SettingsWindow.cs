@@ -454,10 +454,7 @@ public class SettingsWindow : MonoBehaviour
 
     private void SetDropdownSetting(Dropdown Dropdown, out string setting)
     {
-        string tempSetting = string.Empty;
-        int idx = Dropdown.value;
-        tempSetting = Dropdown.options[idx].text;
-        setting = tempSetting;
+        setting = Dropdown.options[Dropdown.value].text;
     }
 
     private void SetDropdown(Dropdown Dropdown, string setting)

@@ -50,7 +50,7 @@ public partial class SegmentPillContainer : MonoBehaviour {
 	// The index at which to put the new pill,
 	// is position in the tree and not in the segment array.
 	public void AddSegment(Segment segment, int index){
-		GameObject new_pill = Instantiate(segment_prefab) as GameObject;
+		GameObject new_pill = Instantiate(segment_prefab);
 		new_pill.transform.SetParent(transform);
 		new_pill.GetComponent<SegmentPill>().SetSegment(segment);
 		if (index >= 0 && ChartContent.instance.TotalSegments > 0) { 

@@ -315,7 +315,7 @@ public static class Sequencer
             SineDescriptors = sine.descriptors;
             SineDescriptors.setProperty("type", "AWG");
             SineDescriptors.setProperty("sub_type", "periodic");
-            SineDescriptors.setProperty("enabled", (bool)true);
+            SineDescriptors.setProperty("enabled", true);
             SineAmplitude = DEFAULT_SINE_AMPLITUDE;
             SineFrequency = SWG_Wave.SegmentProperties.Frequency.DefaultValue;
             SineDescriptors.setProperty("duration", 4294967295.999);
@@ -492,7 +492,7 @@ public static class Sequencer
                 {
                     if (Sequencer.Trigger.LAN.Regexes.ContainsKey(Sequencer.PlayingSegmentID))
                     {
-                        Regex regex = Sequencer.Trigger.LAN.Regexes[Sequencer.PlayingSegmentID] as Regex;
+                        Regex regex = Sequencer.Trigger.LAN.Regexes[Sequencer.PlayingSegmentID];
                         Console.WriteLine("Regex: " + regex);
 
                         if (regex.Match(TriggerMessageCandidate).Success)

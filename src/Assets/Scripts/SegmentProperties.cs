@@ -36,8 +36,8 @@ namespace SWG_Wave {
             uomNames: new string[] { "Vp", "Vpp", "Vrms" },
             uomValues: new double[] { 1, 2, 0 },
             uomDefaultIndex: 0,
-            minimumValue: 0,
-            maximumValue: 10
+            minimumValue: MinAmplitude,
+            maximumValue: MaxAmplitude
         );
 
         /// <summary>
@@ -61,8 +61,8 @@ namespace SWG_Wave {
             uomNames: Amplitude.UOM.Names,
             uomValues: Amplitude.UOM.Values,
             uomDefaultIndex: 0,
-            minimumValue: 0,
-            maximumValue: 10
+            minimumValue: MinAmplitude,
+            maximumValue: MaxAmplitude
         );
 
         /// <summary>
@@ -77,8 +77,8 @@ namespace SWG_Wave {
             uomNames: Amplitude.UOM.Names,
             uomValues: Amplitude.UOM.Values,
             uomDefaultIndex: 0,
-            minimumValue: 0,
-            maximumValue: 10
+            minimumValue: MinAmplitude,
+            maximumValue: MaxAmplitude
         );
 
         /// <summary>
@@ -159,8 +159,8 @@ namespace SWG_Wave {
             name: "offset",
             formalName: "Offset",
             defaultValue: 0,
-            minimumValue: -10,
-            maximumValue: 10,
+            minimumValue: MinOffset,
+            maximumValue: MaxOffset,
             sweepable: true
         );
 
@@ -177,7 +177,7 @@ namespace SWG_Wave {
             uomValues: new double[] { 1000, 1, (1 / 1000d), (1 / (60d * 1000d)), (1 / (60d * 60d * 1000d)) },
             uomDefaultIndex: 1,
             minimumValue: 0,
-            maximumValue: 4294967295.999
+            maximumValue: MaxDuration
         );
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace SWG_Wave {
             formalName: "GPIO 0 Duration",
             defaultValue: 0,
             minimumValue: 0,
-            maximumValue: 4294967295.999,
+            maximumValue: MaxDuration,
             sweepable: false
         );
 
@@ -502,7 +502,7 @@ namespace SWG_Wave {
             formalName: "GPIO 1 Duration",
             defaultValue: 0,
             minimumValue: 0,
-            maximumValue: 4294967295.999,
+            maximumValue: MaxDuration,
             sweepable: false
         );
 
@@ -514,7 +514,7 @@ namespace SWG_Wave {
             formalName: "GPIO 5 Duration",
             defaultValue: 0,
             minimumValue: 0,
-            maximumValue: 4294967295.999,
+            maximumValue: MaxDuration,
             sweepable: false
         );
 

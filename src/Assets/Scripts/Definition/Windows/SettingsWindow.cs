@@ -157,8 +157,8 @@ public class SettingsWindow : MonoBehaviour
                 GPIOAssignmentGO.GetComponentInChildren<Text>().text = "GPIO " + pin + ":";
                 GPIOAssignmentGO.transform.SetParent(ConfigurationPanel);
                 GPIOAssignmentGOs.Add(pin, GPIOAssignmentGO);
-                GPIOAssignmentGO.GetComponentsInChildren<Toggle>()[0].isOn = (Settings<GPIOSettings>.instance.GPIOAssignments[pin] == 'I');
-                GPIOAssignmentGO.GetComponentsInChildren<Toggle>()[1].isOn = (Settings<GPIOSettings>.instance.GPIOAssignments[pin] == 'O');
+                GPIOAssignmentGO.GetComponentsInChildren<Toggle>()[0].isOn = (Settings<GPIOSettings>.instance.GPIOAssignments[pin] == Sequencer.GPIOModes.MSS_GPIO_INPUT_MODE);
+                GPIOAssignmentGO.GetComponentsInChildren<Toggle>()[1].isOn = (Settings<GPIOSettings>.instance.GPIOAssignments[pin] == Sequencer.GPIOModes.MSS_GPIO_OUTPUT_MODE);
             }
 
             //segment defaults
@@ -315,7 +315,7 @@ public class SettingsWindow : MonoBehaviour
         foreach (KeyValuePair<int, GameObject> kvp in GPIOAssignmentGOs)
         {
             int pin = kvp.Key;
-            Settings<GPIOSettings>.instance.GPIOAssignments[pin] = GPIOAssignmentGOs[pin].GetComponentsInChildren<Toggle>()[1].isOn ? 'O' : 'I';
+            Settings<GPIOSettings>.instance.GPIOAssignments[pin] = GPIOAssignmentGOs[pin].GetComponentsInChildren<Toggle>()[1].isOn ? Sequencer.GPIOModes.MSS_GPIO_OUTPUT_MODE : Sequencer.GPIOModes.MSS_GPIO_INPUT_MODE;
         }
 
         //segment defaults

@@ -318,7 +318,7 @@ public static class Sequencer
             SineDescriptors.setProperty("enabled", true);
             SineAmplitude = DEFAULT_SINE_AMPLITUDE;
             SineFrequency = SWG_Wave.SegmentProperties.Frequency.DefaultValue;
-            SineDescriptors.setProperty("duration", 4294967295.999);
+            SineDescriptors.setProperty("duration", SWG_Wave.SegmentProperties.MaxDuration);
             SineWave.segments.Add(sine);
 
             // create script variable loop test
@@ -354,7 +354,7 @@ public static class Sequencer
 
             var seg = new SWG_Wave.Segment(testSegment);
             var props = seg.descriptors;
-            props.setProperty(SWG_Wave.SegmentProperties.Duration.Name, 4294967295.999);
+            props.setProperty(SWG_Wave.SegmentProperties.Duration.Name, SWG_Wave.SegmentProperties.MaxDuration);
             LoopWave.segments[LoopWaveSegmentIdx] = seg;
 
             Sequencer.RequestedRootWave = LoopWave;
@@ -424,7 +424,7 @@ public static class Sequencer
                     yield return Play(RequestedRootWave.segments);
 
                     SetADCEnable(false);
-                    Sequencer.PlayingRootIndex = -1;
+                    Sequencer.PlayingRootIndex = INVALID_SEGMENT_ID;
                     ResetWave();
                     state = State.IDLE;
                     break;
@@ -463,7 +463,7 @@ public static class Sequencer
             {
                 if (Sequencer.update_playing)
                 {
-                    Sequencer.VariableModifyLoop(segments, 0, 2);
+                    Sequencer.VariableModifyLoop(segments, CalTest.LoopWaveVarStartIdx, CalTest.LoopWaveVarEndIdx);
                     Sequencer.UpdatePlayingSegment(CalTest.LoopedSegment);
                     Sequencer.update_playing = false;
                 }
@@ -556,7 +556,7 @@ public static class Sequencer
 
             if (serializer.Done)
             {
-                done = inTemplate || (cachingComplete && Sequencer.PlayingRootIndex == -1);
+                done = inTemplate || (cachingComplete && Sequencer.PlayingRootIndex == INVALID_SEGMENT_ID);
             }
         }
     }
@@ -672,7 +672,7 @@ public static class Sequencer
                                     Sequencer.LAN_Output_Segments.Add(segmentID, segment);
                                 }
                                 var noopSegment = new SWG_Wave.Segment();
-                                noopSegment.descriptors.setProperty("duration", 4294967295.999);
+                                noopSegment.descriptors.setProperty("duration", SWG_Wave.SegmentProperties.MaxDuration);
                                 AddWave(noopSegment, segmentID, CurrentLoopID);
                                 break;
                             case "trigger":
@@ -710,7 +710,7 @@ public static class Sequencer
                                     wave = new SWG_Wave.Segment();
                                 }
                                 
-                                wave.descriptors.setProperty("duration", 4294967295.999);
+                                wave.descriptors.setProperty("duration", SWG_Wave.SegmentProperties.MaxDuration);
                                 AddWave(wave, segmentID, CurrentLoopID, GPIOModes.SerializeIRQs(triggerProps));
                                 break;
                             case "template_playback":
@@ -1124,7 +1124,7 @@ public static class Sequencer
     }
 
     private static string PlayingSegmentID = INVALID_SEGMENT_ID.ToString();
-    public static int PlayingRootIndex = -1;
+    public static int PlayingRootIndex = INVALID_SEGMENT_ID;
     private static string PlayingLoopID = string.Empty;
     public static Dictionary<int, int> LoopIterationTable = new Dictionary<int, int>();
     public static List<int[]> MonitoredLoopCounts = new List<int[]>();
@@ -1153,7 +1153,7 @@ public static class Sequencer
             else
             {
                 Console.WriteLine("GetWaveIDs ERROR (" + response.VALUE + "): halting playback");
-                PlayingRootIndex = -1;
+                PlayingRootIndex = INVALID_SEGMENT_ID;
             }
         }
         catch (Exception e)
@@ -1600,7 +1600,7 @@ public static class Sequencer
         protected override void AddWave(SWG_Wave.Segment segment, string segmentID, string loopID, string preserializedExtras)
         {
             double duration = segment.descriptors.getPropertyAsDouble("duration");
-            if (duration != 4294967295.999)
+            if (duration != SWG_Wave.SegmentProperties.MaxDuration)
             {
                 TotalDuration += duration;
             }

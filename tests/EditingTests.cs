@@ -1,4 +1,4 @@
-// Issue 5: sequence editing from the start (new, add, select, edit, reorder, delete, open and save) and the rules it rests on.
+// Sequence editing from the start (new, add, select, edit, reorder, delete, open and save) and the rules it rests on.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Issue 7: the files window (listing, folders, go back, new folder, delete, copy/cut/paste, open, save as, new file,
+// The files window (listing, folders, go back, new folder, delete, copy/cut/paste, open, save as, new file,
 // buttons, Standards Library, file chooser, USB link, unmount, network mount) and the file rules under it.
 using System;
 using System.IO;

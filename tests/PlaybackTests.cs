@@ -1,4 +1,4 @@
-// Issue 6: playback on the generator (the Serial stand-in): play/pause/resume/stop, the frames of every kind, GPIO and
+// Playback on the generator (the Serial stand-in): play/pause/resume/stop, the frames of every kind, GPIO and
 // trigger masks, loop variables, templates, LAN and SCPI output, LAN trigger timeouts, hardware faults, a PC's controls.
 using System;
 using System.IO;

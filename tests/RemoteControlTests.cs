@@ -1,4 +1,4 @@
-// Issue 10: LAN remote control on the instrument (Delphi and LabVIEW clients), the NetBIOS name, SocketCommon's message framing.
+// LAN remote control on the instrument (Delphi and LabVIEW clients), the NetBIOS name, SocketCommon's message framing.
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 9: the test report: a detailed report's file on the instrument, the licence refusal on a PC, reporting data through save and open.
+// The test report: a detailed report's file on the instrument, the licence refusal on a PC, reporting data through save and open.
 using System.IO;
 using System.Linq;
 using Xunit;

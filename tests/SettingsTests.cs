@@ -1,4 +1,4 @@
-// Issue 8: the settings window (open, save/sync/persist, new segment defaults, reset, cancel, static address, host name,
+// The settings window (open, save/sync/persist, new segment defaults, reset, cancel, static address, host name,
 // LAN port and EOL), system calibration, the segment calibration window and About.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Issue 2: the program starts with and without --3110, show prints the main window's controls, quit ends it with 0.
+// The program starts with and without --3110, show prints the main window's controls, quit ends it with 0.
 using Xunit;
 
 public class StartTests
